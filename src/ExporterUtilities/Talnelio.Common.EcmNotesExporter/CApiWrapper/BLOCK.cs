@@ -1,0 +1,7 @@
+namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
+{
+    struct BLOCK
+    {
+        public ushort block;
+    }
+}

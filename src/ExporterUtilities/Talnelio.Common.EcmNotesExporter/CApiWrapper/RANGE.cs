@@ -1,0 +1,13 @@
+namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
+{
+    struct RANGE
+    {
+        public ushort ListEntries;
+        public ushort RangeEntries;
+
+        public static int GetSize()
+        {
+            return 4;
+        }
+    }
+}

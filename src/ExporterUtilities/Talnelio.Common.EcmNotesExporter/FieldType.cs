@@ -1,0 +1,17 @@
+using System;
+
+namespace Talnelio.Common.EcmNotesExporter
+{
+    /// <summary>
+    /// Field types
+    /// </summary>
+    public enum FieldType
+    {
+        String,
+        Bool,
+        Decimal,
+        DateTime,
+        Rich,
+        Button,
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
+{
+    [Flags]
+    enum TABLECELL_FLAG
+    {
+        CDTABLECELL_USE_BKGCOLOR = 0x0001,
+        CDTABLECELL_USE_V42BORDERS = 0x0002,
+        CDTABLECELL_INVISIBLEH = 0x0004,
+        CDTABLECELL_INVISIBLEV = 0x0008,
+        CDTABLECELL_USE_GRADIENT = 0x0010,
+        CDTABLECELL_VALIGNCENTER = 0x0020,
+        CDTABLECELL_GRADIENT_LTR = 0x0040,
+        CDTABLECELL_VALIGNBOTTOM = 0x0080
+    }
+}

@@ -1,0 +1,11 @@
+namespace Talnelio.Common.EcmNotesExporter.EcmItems
+{
+    public enum OutputFileType
+    {
+        DOC ,
+        DOCX,
+        PDF ,
+        HTML,
+        RTF 
+    }
+}

@@ -1,0 +1,7 @@
+namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler
+{
+    interface IInfoPathDocGenerator
+    {
+        bool Generate(string path, string filename);
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.InfoPathItems
+{
+    public enum InfoPathFieldTextType
+    {
+        Text, Time, Date, Decimal, Currency, Password, User, Percent
+  
+    }
+    public enum InfoPathFieldType
+    {
+        Button, RepeatingSection, Attachment, Calendar,
+        TextBox, RichTextBox, DropDownListBox, DialogListBox, RadioButton, CheckBox, TimeZone, PeoplePicker
+    }
+}

@@ -1,0 +1,8 @@
+namespace Talnelio.Common.EcmNotesExporter.RTFHandler
+{
+    public enum CheckLocation{
+        BITMAPSEGMENT = 1,
+        COLORTABLE,
+        PATTERNTABLE
+    };   
+}
