@@ -589,6 +589,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
     internal enum CDRESOURCE_FLAGS : uint
     {
         CDRESOURCE_FLAGS_FORMULA = 0x00000001,
+        RESOURCE_HAS_FORMULA = CDRESOURCE_FLAGS_FORMULA,
 
         CDRESOURCE_FLAGS_NOTELINKINLINE = 0x00000002,
 
@@ -623,10 +624,12 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         CDRESOURCE_TYPE_EMPTY = 0,
 
         CDRESOURCE_TYPE_URL = 0x00000001,
+        EXTFILE = CDRESOURCE_TYPE_URL,
 
         CDRESOURCE_TYPE_NOTELINK = 0x00000002,
 
         CDRESOURCE_TYPE_NAMEDELEMENT = 0x00000003,
+        EXTREF = CDRESOURCE_TYPE_NAMEDELEMENT,
 
         CDRESOURCE_TYPE_NOTEIDLINK = 0x00000004,
 
@@ -734,6 +737,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         private System.Byte MinLevel;
         private System.Byte MaxLevel;
         public fixed uint Tumbler[32];
+        public uint Tumbler0 { get { return Tumbler[0]; } set { Tumbler[0] = value; } }
     }
 
     [StructLayout(LayoutKind.Explicit)]

@@ -12,7 +12,7 @@ using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler.InfoPathItems;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.MessageBoxes;
+using Talnelio.Common.EcmExporter.MessageBoxes;
 
 #endregion
 

@@ -10,29 +10,15 @@ using System.Windows.Forms;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 
-using Talnelio.Common.EcmBaseExporter;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmExporter.Literals;
-using Talnelio.Common.EcmExporter.Report;
-using Talnelio.Common.EcmLDMigrationContracts;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
-using Talnelio.Common.EcmNotesExporter.Constants;
-using Talnelio.Common.EcmNotesExporter.DBParser;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler;
-using Talnelio.Common.EcmNotesExporter.InfoPathHandler.Common;
-using Talnelio.Common.EcmNotesExporter.InfoPathHandler.Contracts;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler.InfoPathItems;
-using Talnelio.Common.EcmNotesExporter.SplashScreen;
-using Talnelio.Common.EcmPromotion;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.LogReportHtmlGenerator.Styles;
-using Talnelio.Common.Options;
 
-using TalnelioControls;
 using Talnelio;
 using Aspose.Words;
 using Aspose.Words.Saving;
-using Talnelio.Common.BrandsHandler;
 
 namespace Talnelio.Common.EcmNotesExporter
 {

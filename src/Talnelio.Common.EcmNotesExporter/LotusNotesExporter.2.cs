@@ -11,7 +11,6 @@ using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
 using Talnelio.Common.EcmNotesExporter.RTFHandler;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Misc;
 
 namespace Talnelio.Common.EcmNotesExporter
 {

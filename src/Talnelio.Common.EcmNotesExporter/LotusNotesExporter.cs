@@ -11,7 +11,6 @@ using Talnelio.Common.EcmExporter.Config;
 using Talnelio.Common.EcmExporter.Config.CustomFilter;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
-using Talnelio.Common.EcmNotesExporter.Utils;
 
 #endregion
 
@@ -535,10 +534,10 @@ namespace Talnelio.Common.EcmNotesExporter
                     if (!_isRecursive && !_splittedSubFolders.Contains(parent.Href)) {
                         parent.ChildFolders.Clear();
                     }
-                    var childFolders = parent.ChildFolders;
-                    SplitLargeFolder(parent, childFolders);
+                    var parentChildFolders = parent.ChildFolders;
+                    SplitLargeFolder(parent, parentChildFolders);
                     _isRecursive = false;
-                    return childFolders.ToArray();
+                    return parentChildFolders.ToArray();
                 }
                 return parent.ChildFolders.ToArray();
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Talnelio.Common.EcmNotesExporter.CApiWrapper.SDK;
 
 
 namespace Talnelio.Common.EcmNotesExporter.CApiWrapper

@@ -546,14 +546,14 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
                 try
                 {
-                    DateTime? createdDateTime = originatorId.Note.ToDateTime();
+                    DateTime? createdDateTime = originatorId.Note.ToDateTime() as DateTime?;
                     _labelsToData.Add("created", createdDateTime.Value);
                 }
                 catch { /* ignore error in pdt creation */ }
 
                 try
                 {
-                    DateTime? modifiedDateTime2 = modifiedDateTime.ToDateTime();
+                    DateTime? modifiedDateTime2 = modifiedDateTime.ToDateTime() as DateTime?;
                     _labelsToData.Add("modified", modifiedDateTime2.Value);
                 }
                 catch { /* ignore error in pdt creation */ }

@@ -1632,7 +1632,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
             try
             {
                 ushort formulaLength, returnLength, urt, lgop, rflags;
-                bool bComputeWithForm;
+                ushort bComputeWithForm;
 
                 error = NotesApi.NSFFormulaCompile(null,
                                                     0,
@@ -1747,7 +1747,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
             try
             {
                 ushort formulaLength, returnLength, urt, lgop, rflags;
-                bool bComputeWithForm;
+                ushort bComputeWithForm;
 
                 error = NotesApi.NSFFormulaCompile(null,
                                                     0,
@@ -1934,7 +1934,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
             try
             {
                 ushort formulaLength, returnLength, urt, lgop, rflags;
-                bool bComputeWithForm;
+                ushort bComputeWithForm;
 
                 ushort error = NotesApi.NSFFormulaCompile(null,
                                                             0,

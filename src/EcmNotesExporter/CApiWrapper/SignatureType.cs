@@ -72,6 +72,8 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		public static ushort _CDBITMAPSEGMENT = 163;
 		public static ushort _CDCOLORTABLE = 164;
 		public static ushort _CDPATTERNTABLE = 165;
+		public static ushort _CDBITMAPCOLORTABLE = _CDCOLORTABLE;
+		public static ushort _CDBITMAPPATTERNTABLE = _CDPATTERNTABLE;
 		public static ushort _CDGRAPHIC = 166;
 		public static ushort _CDPMMETAHEADER = 167;
 		public static ushort _CDWINMETAHEADER = 168;

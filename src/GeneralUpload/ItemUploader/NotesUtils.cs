@@ -1,7 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Talnelio.Common.Catalog;
 using Talnelio.Common.EcmExporter;
 
 

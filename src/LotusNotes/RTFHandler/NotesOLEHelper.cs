@@ -57,7 +57,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     return;
                 }
 
-                if (arr[0].type != (int)System.Runtime.InteropServices.ComTypes.STGTY.STGTY_STORAGE)
+                if (arr[0].type != (int)STGTY.STGTY_STORAGE)
                 {
                     Log.WriteLine("NotesOELHelper", "Failed to get ole from notes. arr.type is not STGTY_STORAGE ");
                     return;

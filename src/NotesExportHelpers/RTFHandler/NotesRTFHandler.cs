@@ -10,12 +10,9 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler.InfoPathItems;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler;
-using Talnelio.Common.EcmNotesExporter.RTFHandler.EmbededHotspotHandling;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.EcmNotesExporter.RTFHandler.LStructs;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Talnelio.Common.BrandingLib;
 
 namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 {
@@ -48,7 +45,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 CDINFOPATHFIELD record = *rp;
 
                 FONT_STYLE fs = (FONT_STYLE)record.FontID.Attrib;
-                Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Font fonts = new Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Font(_doc.GetFontFace(record.FontID.Face), (uint)record.FontID.PointSize,
+                Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Font fonts = new Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Font(_doc.GetFontFace(record.FontID.Face), record.FontID.PointSize,
                                                                             (fs & FONT_STYLE.ISBOLD) != 0,
                                                                             (fs & FONT_STYLE.ISITALIC) != 0,
                                                                             (fs & FONT_STYLE.ISUNDERLINE) != 0,
@@ -169,22 +166,22 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
                     #endregion Get Fomulae
 
-                    if ((_customOptions.ComputedFieldExportType == global::Common.FieldExportType.DoNotExport) || (_customOptions.HideIfFieldExportType == global::Common.FieldExportType.DoNotExport))
+                    if ((_customOptions.ComputedFieldExportType == FieldExportType.DoNotExport) || (_customOptions.HideIfFieldExportType == FieldExportType.DoNotExport))
                     {
-                        if ((_customOptions.ComputedFieldExportType == global::Common.FieldExportType.DoNotExport) && (record.ComputedFieldLength > 0))
+                        if ((_customOptions.ComputedFieldExportType == FieldExportType.DoNotExport) && (record.ComputedFieldLength > 0))
                         {
                             //Do not export computed field
                             return;
                         }
 
-                        if ((_customOptions.HideIfFieldExportType == global::Common.FieldExportType.DoNotExport) && _doc.CurrentParagraphDefinition.HideIfFlag)
+                        if ((_customOptions.HideIfFieldExportType == FieldExportType.DoNotExport) && _doc.CurrentParagraphDefinition.HideIfFlag)
                         {
                             //Do not export hideif field
                             return;
                         }
                     }
 
-                    if ((_customOptions.ComputedFieldExportType == global::Common.FieldExportType.ExportAsHidden) || (_customOptions.HideIfFieldExportType == global::Common.FieldExportType.ExportAsHidden))
+                    if ((_customOptions.ComputedFieldExportType == FieldExportType.ExportAsHidden) || (_customOptions.HideIfFieldExportType == FieldExportType.ExportAsHidden))
                     {
                         ipField.UseHiddenSection = true;
 
@@ -198,16 +195,16 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                             ipField.HideIfFormula = hideIfFormulaText;
                         }
                     }
-                    else if ((_customOptions.ComputedFieldExportType == global::Common.FieldExportType.ExportFormulaInScreenTip) || (_customOptions.HideIfFieldExportType == global::Common.FieldExportType.ExportFormulaInScreenTip))
+                    else if ((_customOptions.ComputedFieldExportType == FieldExportType.ExportFormulaInScreenTip) || (_customOptions.HideIfFieldExportType == FieldExportType.ExportFormulaInScreenTip))
                     {
                         ipField.IsReadOnlyField = true;
 
-                        if (record.ComputedFieldLength > 0 && _customOptions.ComputedFieldExportType == global::Common.FieldExportType.ExportFormulaInScreenTip)
+                        if (record.ComputedFieldLength > 0 && _customOptions.ComputedFieldExportType == FieldExportType.ExportFormulaInScreenTip)
                         {
                             ipField.DefaultFormula = defaultFormulaText;
                         }
 
-                        if (_doc.CurrentParagraphDefinition.HideIfFlag && _customOptions.HideIfFieldExportType == global::Common.FieldExportType.ExportFormulaInScreenTip)
+                        if (_doc.CurrentParagraphDefinition.HideIfFlag && _customOptions.HideIfFieldExportType == FieldExportType.ExportFormulaInScreenTip)
                         {
                             ipField.HideIfFormula = hideIfFormulaText;
                         }
@@ -508,7 +505,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
                 try
                 {
-                    IntPtr bufPtr = new IntPtr(NotesApi.OSLockBlock(sValue).ToInt64() + 2);
+                    IntPtr bufPtr = new IntPtr(NotesApi.OSLockBlock(sValue) + 2);
                     PopulateDocLinks(bufPtr);
                 }
                 finally
@@ -545,7 +542,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
                             try
                             {
-                                IntPtr bufPtr = new IntPtr(NotesApi.OSLockBlock(sValue).ToInt64() + 2);
+                                IntPtr bufPtr = new IntPtr(NotesApi.OSLockBlock(sValue) + 2);
                                 PopulateDocLinks(bufPtr);
                             }
                             finally

@@ -6,8 +6,6 @@ using System.Xml;
 using Talnelio.Common;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
-using Talnelio.Common.EcmNotesExporter.CApiWrapper.Constants;
-using Talnelio.Common.EcmNotesExporter.CApiWrapper.Enums;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler.InfoPathItems;
 using Talnelio.Common.EcmNotesExporter.RTFHandler;

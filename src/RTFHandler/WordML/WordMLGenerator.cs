@@ -912,7 +912,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
                 writer.WriteAttributeString("type", wordmlNamespace, "auto");
                 writer.WriteEndElement();
             }
-            if (c.VAlignment != Cell.Alignment.None)
+            if (c.VAlignment != Table.VAlignment.None)
             {
                 writer.WriteStartElement("vAlign", wordmlNamespace);
                 writer.WriteAttributeString("val", wordmlNamespace, c.VAlignment.ToString().ToLower());

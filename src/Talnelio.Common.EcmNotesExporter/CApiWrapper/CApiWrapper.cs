@@ -247,7 +247,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
     }
 
     [Flags]
-    internal enum HotSpotRunFlags : long
+    internal enum HotSpotRecRunFlags : long
     {
         HOTSPOTREC_RUNFLAG_BEGIN = 1,
         HOTSPOTREC_RUNFLAG_END = 2,
@@ -303,6 +303,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
     internal struct ITEM
     {
+        public const int Size = 4;
         public ushort NameLength;
         public ushort ValueLength;
     }
@@ -324,6 +325,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
     internal struct ITEM_TABLE
     {
+        public const int Size = 4;
         public ushort Length;
         public ushort Items;
     }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using TZCApi;
-using TZCApi.NotesDataContainers;
 using System.Linq;
 using System.IO;
 
@@ -83,10 +81,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                     StringBuilder temp = new StringBuilder(128);
                     err = NotesApi.NSFDbInfoGet(dbHandle, temp);
                     if (err == NotesApi.NOERROR)
-                        result = new NotesDatabase(Path.GetFileName(filename),
+                        result = new NotesDatabase(System.IO.Path.GetFileName(filename),
                             filename, time1, time2, temp.ToString(), _server, Psi);
                     else
-                        result = new NotesDatabase(Path.GetFileName(filename),
+                        result = new NotesDatabase(System.IO.Path.GetFileName(filename),
                             filename, time1, time2, _server, Psi);
                 }
                 else
@@ -108,9 +106,9 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         {
             TIMEDATE TimeDate, TimeDateModified, TimeDateAdded;
             NotesApi.NSFDbIDGet(dbHandle, out TimeDateAdded);
-            dbCreatedDate = TimeDateAdded.ToDateTime();
+            dbCreatedDate = TimeDateAdded.ToDateTime() as DateTime?;
             NotesApi.NSFDbModifiedTime(dbHandle, out TimeDate, out TimeDateModified);
-            dbModifiedDate = TimeDate.ToDateTime();
+            dbModifiedDate = TimeDate.ToDateTime() as DateTime?;
         }
 
         private Dictionary<string, NotesBaseItem> _getDatabasesFuncDbList;

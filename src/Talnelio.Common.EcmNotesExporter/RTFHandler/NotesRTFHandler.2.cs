@@ -5,15 +5,8 @@ using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Talnelio.Common.EcmNotesExporter.ApiWrapper;
-using Talnelio.Common.EcmNotesExporter.ApiWrapper.MIME;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Exporter.ExportParameters;
-using Attachment = Talnelio.Common.EcmNotesExporter.ApiWrapper.Attachment;
-using NotesEntry = Talnelio.Common.EcmNotesExporter.ApiWrapper.NotesEntry;
-using NotesSession = Talnelio.Common.EcmNotesExporter.ApiWrapper.NotesSession;
-using Picture = Talnelio.Common.EcmNotesExporter.ApiWrapper.Picture;
 using Color = System.Drawing.Color;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.WordML;
@@ -83,6 +76,15 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 {
                     ((Run)((Link)elm).Elements[0]).Font.Color = color.IsEmpty ? Color.FromArgb(0, 0, 255) : color;
                 }
+            }
+        }
+
+        private unsafe void HandleCellColor(IntPtr recordPtr)
+        {
+            CDCOLOR cdColor = *(CDCOLOR*)recordPtr.ToPointer();
+            if (_doc.CurrentTable != null && _doc.CurrentTable.CurrentCell != null && (cdColor.Color.Flags & 0x08) != 0x08)
+            {
+                _doc.CurrentTable.CurrentCell.Background = Helper.GetColor(ref cdColor.Color);
             }
         }
 

@@ -11,7 +11,6 @@ using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporterWizard;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
-using Talnelio.Common.EcmNotesExporter.Properties;
 using Utils = Talnelio.Common.Utils;
 
 namespace Talnelio.Common.EcmNotesExporter.Gui

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
-using Talnelio.Common.EcmNotesExporter.RTFHandler.Base64Converter;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.WordML;
 using NotesUtils = Talnelio.Common.EcmNotesExporter.CApiWrapper.NotesUtils;
@@ -19,7 +18,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
         private unsafe void HandleText(IntPtr recordPtr)
         {
             var ptr = (CDTEXT*)recordPtr.ToPointer();
-            var cdTexrRef = (CDTEXT)*ptr;
+            var cdTexrRef = (CDTEXT)(*ptr);
             var txt = NotesUtils.OSTranslate((byte*)ptr + NotesApi.ODSLength(SIG_TYPE._CDTEXT), (ushort)(cdTexrRef.Header.Length - NotesApi.ODSLength(SIG_TYPE._CDTEXT)));
             var fs = (FONT_STYLE)cdTexrRef.FontID.Attrib;
             var separator = new[] { '\0' };
@@ -127,7 +126,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
         private unsafe void HandleParagraphDefinitionReference(IntPtr recordPtr)
         {
             var ptr = (CDPABREFERENCE*)recordPtr.ToPointer();
-            var parDefRef = (CDPABREFERENCE)*ptr;
+            var parDefRef = (CDPABREFERENCE)(*ptr);
 
             #region HideWhenFormulae PaddingProblem
             //Added for - Maintain original Look and Feel for forms

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using Talnelio.Common.EcmNotesExporter.EcmHandler;
 
 namespace Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM
 {

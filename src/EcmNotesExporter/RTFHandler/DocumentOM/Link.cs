@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Talnelio.Common.EcmNotesExporter.EcmHandler;
 
 namespace Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM
 {

@@ -8,7 +8,6 @@ using Talnelio.Common;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM;
-using Talnelio.Common.EcmExporter.Mailbox;
 
 namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 {
@@ -41,7 +40,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     if ((resource.Flags == (uint)CDRESOURCE_FLAGS.RESOURCE_HAS_FORMULA) && (resource.ResourceClass == (ushort)CDRESOURCE_CLASS.CDRESOURCE_CLASS_UNKNOWN))
                     {
                         IntPtr ptrFormula = (IntPtr)((byte*)pResource + NotesApi.ODSLength(SIG_TYPE._CDRESOURCE));
-                        byte[] byteArray = NotesUtils.DecompileFormula(ptrFormula);
+                        string byteArray = NotesUtils.DecompileFormula(ptrFormula);
                         object targetPtr = NotesUtils.RunFormula(byteArray, _dbHandle, _hNote);
 
                         List<string> links = NotesUtils.GetListString(targetPtr);

@@ -11,6 +11,11 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
     [StructLayout(LayoutKind.Explicit)]
     struct CDBUTTON
     {
+        internal static class CDBUTTONFlags
+        {
+            public const WORD CDBUTTON_FLAGS_SHOW_WIDTH_HEIGHT = (WORD)BUTTON_FLAGS.BUTTON_RUNFLAG_FIXED;
+        }
+
         [FieldOffset(0)]
         public WSIG Header;
         [FieldOffset(4)]

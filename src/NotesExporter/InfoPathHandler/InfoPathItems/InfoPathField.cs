@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
-using Talnelio.Common.Tasks;
 using Element = Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Element;
 using Font = Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Font;
 
@@ -437,31 +436,5 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.InfoPathItems
         public bool HasPeoplePickerControlField { get; set; }
 
         #endregion
-    }
-
-    public enum InfoPathFieldType
-    {
-        TextBox,
-        SmartTextBox,
-        CheckBoxList,
-        RadioButtonList,
-        DateTime,
-        Dropdown,
-        ListBox,
-        Button,
-        Label,
-        MultiPageSection,
-        Drawing,
-        PeoplePicker
-    }
-
-    public enum InfoPathFieldTextType
-    {
-        number = 2,
-        integer = 3,
-        none = 11,
-        text = 12,
-        time = 13,
-        date = 14
     }
 }

@@ -1156,6 +1156,39 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
             return _localFontFaces;
         }
 
+        /// <summary>
+        /// Writes the fonts as one font table record (CDFONTTABLE followed by a CDFACE per font) into the compound text.
+        /// </summary>
+        private unsafe void AddFontRecord(ref IntPtr hCompound, List<FontFace> fonts)
+        {
+            int length = sizeof(CDFONTTABLE) + fonts.Count * sizeof(CDFACE);
+            IntPtr record = Marshal.AllocHGlobal(length);
+            try
+            {
+                CDFONTTABLE* fontTable = (CDFONTTABLE*)record;
+                fontTable->Header.Signature = (ushort)SIG_CD.SIG_CD_FONTTABLE;
+                fontTable->Header.Length = (ushort)length;
+                fontTable->Fonts = (ushort)fonts.Count;
+                CDFACE* face = (CDFACE*)(fontTable + 1);
+                foreach (FontFace font in fonts)
+                {
+                    face->Face = (byte)font.Id;
+                    face->Family = (byte)font.Family;
+                    byte[] name = System.Text.Encoding.Default.GetBytes(NotesUtils.ConvertToLMBCS(font.Name));
+                    for (int i = 0; i < 32; i++)
+                    {
+                        face->Name[i] = i < name.Length && i < 31 ? name[i] : (byte)0;
+                    }
+                    face++;
+                }
+                NotesApi.CompoundTextAddCDRecords(hCompound, record, (uint)length);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(record);
+            }
+        }
+
         private ushort CompositeAction(IntPtr recordPtr, ushort recordType, uint recordLength, IntPtr vContext)
         {
             if (recordType == (ushort)SIG_CD.SIG_CD_FONTTABLE)

@@ -21,7 +21,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
         #region Return Code Definitions
 
-        internal const ushort NOTES_NO_ERROR = 0;
+        internal const ushort NOERROR = 0;
 
         #endregion
 
@@ -319,7 +319,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         #region Item Definition Extension Codes
 
         internal const ushort ERR_INVALID_FORMULA_FORMAT = 529;
-        internal const ushort ERR_NOTEITEM_NOT_FOUND = 546;
+        internal const ushort ERR_ITEM_NOT_FOUND = 546;
         internal const ushort ERR_NOEXTRACT_ENCRYPTED = 612;
         internal const ushort ERR_ENTRY_NOT_FOUND_IN_INDEX = 1028;
         internal const ushort ERR_FORMULA_ERROR = 1281;

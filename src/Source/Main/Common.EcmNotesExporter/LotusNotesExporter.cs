@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
-using Talnelio.Common.EcmNotesExporter.ErrorHandling;
 using Talnelio.Common.EcmNotesExporter.RTFHandler;
 using Talnelio.Common.ExecutionReport;
 
@@ -708,6 +707,18 @@ namespace Talnelio.Common.EcmNotesExporter {
 						_notesDatabase.CloseNotesDb();
 				}
 			}
+		}
+
+		/// <summary>
+		/// Reads the form's CDDOCUMENT record from $INFO: a response or response-to-response form marks
+		/// the current document as a response.
+		/// </summary>
+		private unsafe ushort ExtractFormDocumentInfo(IntPtr recordPtr, ushort recordType, uint recordLength, IntPtr vContext) {
+			if(recordType == (ushort)SIG_CD.SIG_CD_DOCUMENT) {
+				CDDOCUMENT cdDocument = *(CDDOCUMENT*)recordPtr.ToPointer();
+				_currentDocumentIsResponse = (cdDocument.FormFlags & (ushort)(TPL_FLAGS.TPL_FLAG_NOTEREF | TPL_FLAGS.TPL_FLAG_NOTEREF_MAIN)) != 0;
+			}
+			return 0;
 		}
 
 		#endregion

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using com.talnelio.commons;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
-using Talnelio.Common.EcmNotesExporter.MSOFFICE.Converters;
 using Talnelio.Common.EcmNotesExporter.RTFHandler;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM;
 
@@ -204,7 +202,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                 if ((hotSpot.Flags & (uint) CDHOTSPOTBEGIN_FLAGS.HOTSPOTFLAG_FORMULA) ==
                     (uint) CDHOTSPOTBEGIN_FLAGS.HOTSPOTFLAG_FORMULA)
                 {
-                    List<string> subforms = GetSubformsFromFormula(recordPtr);
+                    List<string> subforms = new List<string>(GetSubformsFromFormula(recordPtr));
                     foreach (string subForm in subforms)
                     {
                         if (!String.IsNullOrEmpty(subForm))
@@ -951,7 +949,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
         {
             if (_currentCDField.HasEmbeddedCtlField)
             {
-                if (cdIPField.IpFieldType == (byte)IPFieldType.Text && cdIPField.IpTextFieldType == (byte)IPTEXTFIELDTYPE.Text &&
+                if (cdIPField.IpFieldType == (byte)IPFIELDTYPE.TextBox && cdIPField.IpTextFieldType == (byte)IPTEXTFIELDTYPE.Text &&
                     (_currentCDField.EmbeddedCtlInfo.EcFlags & EC_FLAGS.EC_FLAG_FITTOWINDOW) == EC_FLAGS.EC_FLAG_FITTOWINDOW)
                 {
                     cdIPField.Width = (ushort)_currentCDField.EmbeddedCtlInfo.Percentage;
@@ -962,10 +960,10 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                     cdIPField.Width = (ushort)ImageSizeConvertor.TwipsToPixel(_currentCDField.EmbeddedCtlInfo.Width);
                 }
 
-                if (cdIPField.IpFieldType == (byte)IPFieldType.Text && cdIPField.IpTextFieldType == (byte)IPTEXTFIELDTYPE.Text &&
+                if (cdIPField.IpFieldType == (byte)IPFIELDTYPE.TextBox && cdIPField.IpTextFieldType == (byte)IPTEXTFIELDTYPE.Text &&
                     (_currentCDField.EmbeddedCtlInfo.EcStyle & EC_STYLE.EC_STYLE_EDITMULTILINE) == EC_STYLE.EC_STYLE_EDITMULTILINE)
                 {
-                    cdIPField.EcStyle = (uint)_currentCDField.EmbeddedCtlInfo.EcStyle;
+                    cdIPField.EcStyle = _currentCDField.EmbeddedCtlInfo.EcStyle;
                 }
                 cdIPField.Height = (ushort)ImageSizeConvertor.TwipsToPixel(_currentCDField.EmbeddedCtlInfo.Height);
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
-using Talnelio.Common.EcmNotesExporter.CApiHookFunctions;
 using Talnelio.Common.EcmNotesExporter.CApiWrapper;
 using Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM;
 
@@ -82,8 +81,8 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 					_originalFontIDToNewFontID,
 					_originalFontIDToNewFontIDofDoc,
 					false, 
-					isBodyOnly: true,
-					fontId:NextFontId);
+					isDocument: true,
+					nextFontId:NextFontId);
 				docContextBuilder.Dispose();
  
 			}
@@ -142,7 +141,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 		                    Psi);
 
 		                subFormContextBuilder.BuildCDContext(designNote, "$BODY", ref vContext, _originalFontIDToNewFontID,
-		                    _originalFontIDToNewFontIDofDoc, false, isBodyOnly: false, fontId: NextFontId);
+		                    _originalFontIDToNewFontIDofDoc, false, isDocument: false, nextFontId: NextFontId);
 		                subFormContextBuilder.Dispose();
 		            }
 		        }
@@ -189,7 +188,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 				hDb = _notesDatabase.OpenNotesDb();
 				hNote = _notesDocument.OpenNote(hDb);
 
-				string formulaValue = NotesUtils.RunCompiledFormula(
+				object formulaValue = NotesUtils.RunCompiledFormula(
 					(byte*)(void*)pFormula, hDb, hNote);
 
 				return GetObjectValue(formulaValue);
@@ -451,7 +450,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 					// so basically we extract the compiled code and then possibly iterate through
 					// some or all of the forms contained in the compiled code and then process the sub-forms
 					// one by one in the caller method!.
-					List<string> subformNames = GetSubformsFromFormula(recordPtr);
+					List<string> subformNames = new List<string>(GetSubformsFromFormula(recordPtr));
 
 					foreach (string sfName in subformNames)
 					{

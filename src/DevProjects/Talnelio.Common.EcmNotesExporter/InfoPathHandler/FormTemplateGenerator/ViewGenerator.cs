@@ -1164,7 +1164,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
       DocumentUtils.ProcessCellsMerging(table);
 
       writer.WriteStartElement("table");
-      if (table.TableAlignment != Table.TableAlignments.Default)
+      if (table.TableAlignment != Table.Alignment.None)
       {
         writer.WriteAttributeString("align", table.TableAlignment.ToString().ToLower());
       }
@@ -1235,7 +1235,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
       {
         writer.WriteAttributeString("width", ImageSizeConvertor.TwipsToPixel(Math.Abs(cell.Width)).ToString());
       }
-      if (cell.VAlignment != Cell.CellVerticalAlignments.Default)
+      if (cell.VAlignment != Table.VAlignment.None)
       {
         writer.WriteAttributeString("valign", cell.VAlignment.ToString().ToLower());
       }

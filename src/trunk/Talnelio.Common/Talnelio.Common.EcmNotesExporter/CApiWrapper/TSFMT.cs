@@ -5,6 +5,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         TSFMT_DATE      ,
         TSFMT_TIME      ,
         TSFMT_DATETIME  ,
-        TSFMT_CDATETIME 
+        TSFMT_CDATETIME ,
+        TSFMT_ZONE = TSFMT_CDATETIME
     }
 }

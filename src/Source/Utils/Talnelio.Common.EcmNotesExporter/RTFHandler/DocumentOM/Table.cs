@@ -28,6 +28,11 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM
             Double = 2
         }
 
+        public static class TableBorderStyle
+        {
+            public const int NONE = (int)BorderType.None;
+        }
+
         public enum TableColorStyleType
         {
             None = 0,

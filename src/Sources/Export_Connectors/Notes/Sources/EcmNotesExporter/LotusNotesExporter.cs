@@ -13,10 +13,8 @@ using Talnelio.Common.EcmNotesExporter.EcmItems;
 using Talnelio.Common.EcmNotesExporter.Gui;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler;
 using Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator;
-using Talnelio.Common.EcmNotesExporter.Properties;
 using Talnelio.Common.ExecutionReport;
 using Action=System.Action;
-using Document=Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormExtractor.Document;
 
 #endregion
 
