@@ -1137,7 +1137,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
         internal static bool SetNotesEnvironmentVariable(string notesPath)
         {
-            string existingPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine);
+            string existingPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("PATH");
             if (!string.IsNullOrEmpty(existingPath))
             {
                 if (existingPath.ToLower().Contains(notesPath.ToLower()))
