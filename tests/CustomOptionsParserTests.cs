@@ -1,5 +1,3 @@
-using System.Xml;
-using Talnelio.Common.EcmNotesExporter;
 using Talnelio.Common.EcmNotesExporter.EcmItems;
 using Xunit;
 
@@ -7,17 +5,10 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
 {
     public class CustomOptionsParserTests
     {
-        private static CustomOptions Parse(string xml)
-        {
-            var document = new XmlDocument();
-            document.LoadXml(xml);
-            return (CustomOptions)new CustomOptionsParser().GetCustomOptions(document.DocumentElement);
-        }
-
         [Fact]
         public void JobXmlGivesTheOptions()
         {
-            CustomOptions options = Parse(
+            CustomOptions options = OpenExporter.ParseOptions(
                 "<CustomOptions NotesDBFullName='sample.nsf' ExtractViewsAsFolders='true'>" +
                 "<DestinationFileType>doc</DestinationFileType>" +
                 "<FormFieldNameEntries><item><key><string>Order</string></key><value><string>Subject</string></value></item></FormFieldNameEntries>" +
