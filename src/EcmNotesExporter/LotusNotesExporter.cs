@@ -547,7 +547,7 @@ namespace Talnelio.Common.EcmNotesExporter
                         }
                     }
                 }
-                else if (itemProperty.PropertyType == PropertyType.Url)
+                else if (itemProperty.PropertyType == PropertyType.Html)
                 {
                     // If it is not data item, then continue as all URLs are same except data item
                     if (_customOptions.ExtractAsDataItem)

@@ -286,9 +286,9 @@ namespace Talnelio.Common.EcmNotesExporter
 			LotusNotesFormProperty = new Property("LotusNotes.Form", "Form", PropertyType.String);
 			CreatedProperty = new Property("created", "Created", PropertyType.DateTime);
 			ModifiedProperty = new Property("modified", "Modified", PropertyType.DateTime);
-			ModifiedByProperty = new Property("modifiedBy", "Modified By", PropertyType.UserGroup);
-			AllModifiersProperty = new Property("LotusNotes.All Modifiers", "All Modifiers", PropertyType.UserGroupCollection);
-			CreatedByProperty = new Property("createdBy", "Created By", PropertyType.UserGroup);
+			ModifiedByProperty = new Property("modifiedBy", "Modified By", PropertyType.User);
+			AllModifiersProperty = new Property("LotusNotes.All Modifiers", "All Modifiers", PropertyType.MultiUser);
+			CreatedByProperty = new Property("createdBy", "Created By", PropertyType.User);
 			TitleProperty = new Property("Title", "Title", PropertyType.String);
 			MainFormIdProperty = new Property("LotusNotes.MainFormID", "LotusNotes.MainFormID", PropertyType.String);
 			InfoProperty = new Property("LotusNotes.Info", "LotusNotes Info", PropertyType.String);
@@ -367,9 +367,9 @@ namespace Talnelio.Common.EcmNotesExporter
 				case NotesFieldType.MultiChoice:
 					return PropertyType.DateRange;
 				case NotesFieldType.UserId:
-					return PropertyType.UserGroup;
+					return PropertyType.User;
 				case NotesFieldType.MultiUsers:
-					return PropertyType.UserGroupCollection;
+					return PropertyType.MultiUser;
 				default:
 					return PropertyType.String;
 			}

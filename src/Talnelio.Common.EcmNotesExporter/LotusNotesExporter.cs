@@ -564,7 +564,7 @@ namespace Talnelio.Common.EcmNotesExporter
                 {
                     Folder hiddenFolder = new NotesEcmFolder(parent, HIDDEN_VIEWS_FOLDERS, HIDDEN_VIEWS_FOLDERS, FolderPropertySet, null);
                     _hiddenFolderHref = Guid.NewGuid().ToString();
-                    AddPropertyValue(hiddenFolder, TitleProperty, _hiddenFolderHref);
+                    AddPropertyValue(hiddenFolder, TitleProperty, HIDDEN_VIEWS_FOLDERS);
                     childFolders.Add(hiddenFolder);
                 }
             }

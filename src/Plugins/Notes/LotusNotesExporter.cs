@@ -124,7 +124,7 @@ namespace Talnelio.Common.EcmNotesExporter
             {
                 Dictionary<string, string> values = new Dictionary<string, string>(0);
                 List<Property> formFieldsProperties =
-                    new List<Property>(item.PropertySet.Properties).FindAll(p => p.PropertyType == PropertyType.RichTextField);
+                    new List<Property>(item.PropertySet.Properties).FindAll(p => p.PropertyType == PropertyType.Html);
 
                 
                 Dictionary<string, DuplicateNotesAttachmentQueue> tmpNotesDocumentAttachments = 

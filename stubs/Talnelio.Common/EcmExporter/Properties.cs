@@ -6,9 +6,8 @@ namespace Talnelio.Common.EcmExporter
 {
     public enum PropertyType
     {
-        String, ShortText, Text, Html, Url, RichTextField, Date, DateTime, DateRange, Number, NumberRange,
-        Choice, MultiChoice, MultiList, User, MultiUser, UserGroup, UserGroupCollection, YesOrNo, EmailFolder,
-        MultiplePropertyTypes
+        String, ShortText, Text, Html, Date, DateTime, DateRange, Number, NumberRange,
+        Choice, MultiChoice, MultiList, User, MultiUser, YesOrNo, EmailFolder, MultiplePropertyTypes
     }
 
     public class Property
