@@ -803,8 +803,9 @@ namespace Talnelio.Common.EcmNotesExporter
             if (item is NotesAttachmentItem)
             {
                 NotesAttachmentItem nai = item as NotesAttachmentItem;                
+                bool saved = nai.SaveToDisk(destFileName);
                 AddFileSizeProperty(item, destFileName);
-                return nai.SaveToDisk(destFileName);
+                return saved;
             }
             bool retVal;
             if (item is NotesDocumentItem)

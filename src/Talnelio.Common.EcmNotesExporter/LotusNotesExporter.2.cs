@@ -317,6 +317,7 @@ namespace Talnelio.Common.EcmNotesExporter
             Path.GetFileName(NotesTempStoreManager.CurrentTmpStorePath), false);
       }
       NotesTempStoreManager.DeleteOleTempStores();
+      if (Directory.Exists(_tempPath)) Directory.Delete(_tempPath, true);
 
       _itemExtractionMode = "";
       _allTemplates.Clear();

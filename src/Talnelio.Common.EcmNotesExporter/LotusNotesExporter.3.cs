@@ -284,6 +284,7 @@ namespace Talnelio.Common.EcmNotesExporter
 		/// <returns></returns>
 		public bool IsExportedForm(NotesForm notesForm)
 		{
+			if (_customOptions.FormFieldNameEntries == null) return true; // all forms are selected
 			foreach (string formName in _customOptions.FormFieldNameEntries.Keys)
 			{
 				if (notesForm.HasName(formName))

@@ -104,7 +104,7 @@ namespace Talnelio.Common.EcmNotesExporter
             ICollection<NotesAce> notesAces;
             if (folder.Parent == null)
             {
-                notesAces = _notesDatabaseAcl.Values;
+                notesAces = new List<NotesAce>(_notesDatabaseAcl.Values).FindAll(ace => ace.AccessLevel != AclAccessLevel.NoAccess);
             }
             else
             {
@@ -344,7 +344,7 @@ namespace Talnelio.Common.EcmNotesExporter
                 foreach (string child in childrenList)
                 {
                     NotesAce notesAce;
-                    if (_notesDatabaseAcl.TryGetValue(child, out notesAce))
+                    if (_notesDatabaseAcl.TryGetValue(NotesUtils.StripLotusNotesUserHeaders(child), out notesAce))
                     {
                         if (notesAce.EntityType == AclEntityType.User)
                         {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Talnelio.Common
 {
@@ -49,11 +50,15 @@ namespace Talnelio.Common
             Write("Error", source, exception.ToString());
         }
 
+        /// <summary>The message, followed by the exception given among the arguments.</summary>
         private static string Format(string format, object[] args)
         {
             if (args == null || args.Length == 0) return format;
-            try { return string.Format(format, args); }
-            catch (FormatException) { return format + " " + string.Join(" ", args); }
+            string message;
+            try { message = string.Format(format, args); }
+            catch (FormatException) { message = format + " " + string.Join(" ", args); }
+            Exception exception = args.OfType<Exception>().FirstOrDefault();
+            return exception == null ? message : message + Environment.NewLine + exception;
         }
 
         private static void Write(string level, object source, string message)

@@ -424,7 +424,7 @@ namespace Talnelio.Common.EcmNotesExporter
                         }
                         if (!attachmentAdded)
                         {
-                            string fileName = keyValuePair.Value.Substring(keyValuePair.Value.LastIndexOf("\\") + 1);
+                            string fileName = Path.GetFileName(keyValuePair.Value);
                             notesDocumentItem.AddAttachment(fileName, "", keyValuePair.Key);
                         }
                     }
@@ -456,7 +456,7 @@ namespace Talnelio.Common.EcmNotesExporter
                             }
                         }
 
-                        string docFullName = keyValuePair.Value.Substring(keyValuePair.Value.LastIndexOf("\\") + 1);
+                        string docFullName = Path.GetFileName(keyValuePair.Value);
                         string attachmentFileName = docFullName;
                         if (attachmentsReplacementDic != null && !attachmentsReplacementDic.TryGetValue(docFullName, out attachmentFileName))
                         {
@@ -476,7 +476,7 @@ namespace Talnelio.Common.EcmNotesExporter
                         string uniqueName = CreateUniqueName(usedFileNames, newNamePart);
                         if (string.Compare(uniqueName, newNamePart) != 0)
                         {
-                            string message = string.Format("Duplicate attachment '{0}' is found in note document '{1}' and renamed it to '{2}'.", attachmentFileName, doc.ID, uniqueName + ext);
+                            string message = string.Format("Duplicate attachment '{0}' is found in note document '{1}' and renamed it to '{2}'.", attachmentFileName, doc.ID, uniqueName);
                             Log.WriteLine(LogLevel.INFO, this, message);
                             ExecutionReport.AddEntry(ExecutionReportEntryType.WARNING, message);
                         }
@@ -536,6 +536,7 @@ namespace Talnelio.Common.EcmNotesExporter
                                         namePart = string.Format("{0}({1})", namePart, doc.ID);
                                         newNamePart = namePart + ext;
                                         uniqueName = CreateUniqueName(usedFileNames, newNamePart);
+                                        usedFileNames.Add(uniqueName, uniqueName);
                                     }
                                     else
                                     {

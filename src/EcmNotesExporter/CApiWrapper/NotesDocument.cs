@@ -979,7 +979,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
                 //Fixed for ticket 7551 to get a valid form name from the dictionary
                 string formFieldName;
-                if (!((Dictionary<string, string>)cOptions.FormFieldNameEntries).TryGetValue(Form, out formFieldName))
+                if (cOptions.FormFieldNameEntries == null || !((Dictionary<string, string>)cOptions.FormFieldNameEntries).TryGetValue(Form, out formFieldName))
                 {
                     formFieldName = string.Empty;
                 }
@@ -1686,7 +1686,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 }
 
                 string tmpOleStore = NotesTempStoreManager.GetFreeTmpStore();
-                string tmpHtmlOleDestination = tmpOleStore + "\\" + tempFileName.Substring(tempFileName.LastIndexOf("\\") + 1) + ".html";
+                string tmpHtmlOleDestination = Path.Combine(tmpOleStore, Path.GetFileName(tempFileName) + ".html");
 
                 AsposeUtils.ConvertToType(tempFileName, tmpHtmlOleDestination, OutputFileType.HTML);
                 AsposeUtils.ExtractFileFromOle(tempFileName, ole, this.ID, attachments, notesHTMLHandler, tmpHtmlOleDestination);

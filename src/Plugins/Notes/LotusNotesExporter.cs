@@ -236,7 +236,7 @@ namespace Talnelio.Common.EcmNotesExporter
                     base.WaitOne();
                 }
 
-                string newAttachmentFileInfoName = attach.Value.Substring(attach.Value.LastIndexOf("\\") + 1);
+                string newAttachmentFileInfoName = Path.GetFileName(attach.Value);
 
                 //Pair with key as actual attachment name and value as new Attachment with which attachmnt is renamed 
                 //In case attachments with dulicate names then the corresponding renamed attachement file exist
@@ -638,7 +638,7 @@ namespace Talnelio.Common.EcmNotesExporter
                                                 if (File.Exists(attachmentFullName))
                                                 {
                                                     string realAttachmentFileName =
-                                                        Path.GetFileName(notesAttachment.Path);
+                                                        Path.GetFileName(GetNewAttachmentName(Path.Combine(path, Path.GetFileNameWithoutExtension(notesAttachment.Path)), Path.GetExtension(notesAttachment.Path), false));
 
                                                     fileName = Path.Combine(path, realAttachmentFileName);
                                                     attachment.Title = realAttachmentFileName;

@@ -1346,7 +1346,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
             {
                 // Otherwise, just a link.
                 var linkRelation =
-                    _mainPart.AddExternalRelationship("http://schemas.openxmlformats.org/officeDocument/2006/relationships/hyperlink", new Uri(url));
+                    _mainPart.AddHyperlinkRelationship(new Uri(url), true);
                 writer.WriteStartElement("hyperlink", wordmlNamespace);
                 writer.WriteAttributeString("id", relationNamespace, linkRelation.Id);
             }
@@ -1373,7 +1373,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
 
             if (!_fileToImagePart.ContainsKey(filepath))
             {
-                string fileName = run.Image.FilePath.Substring(run.Image.FilePath.LastIndexOf("\\") + 1);
+                string fileName = Path.GetFileName(run.Image.FilePath);
 
                 var uri = new Uri("/word/media/" + fileName, UriKind.Relative);
 
@@ -1383,7 +1383,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
                 {
                     using (System.Drawing.Image img = System.Drawing.Image.FromFile(filepath))
                     {
-                        img.Save(imagePart.GetStream(), System.Drawing.Imaging.ImageFormat.Jpeg);
+                        img.Save(imagePart.GetStream(), Image.GetImageFormatFromImageType(run.Image.ImageType));
                     }
                 }
                 catch (Exception ex)
@@ -1442,7 +1442,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
             if (!String.IsNullOrEmpty(_linkWithImageURL))
             {
                 // An image in a link: apply the URL.
-                var linkRelation = _mainPart.AddExternalRelationship("http://schemas.openxmlformats.org/officeDocument/2006/relationships/hyperlink", new Uri(_linkWithImageURL));
+                var linkRelation = _mainPart.AddHyperlinkRelationship(new Uri(_linkWithImageURL), true);
                 
                 writer.WriteStartElement("a", "hlinkClick", drawingmlNamespace);
                 writer.WriteAttributeString("xmlns", "a", null, drawingmlNamespace);

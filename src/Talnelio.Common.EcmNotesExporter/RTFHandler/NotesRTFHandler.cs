@@ -201,6 +201,11 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 _attachmentDisplayNames = new List<string>(0);
             }
 
+            if (_duplicateDisplayNameCount == null)
+            {
+                _duplicateDisplayNameCount = new Dictionary<string, int>(0);
+            }
+
             if (_attachmentToFieldName == null)
             {
                 _attachmentToFieldName = new Dictionary<string, string>(0);
@@ -222,6 +227,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
         {
             _doc = new Document();
             _persistentImage = new PersistentImage();
+            AddDefaultFonts();
 
             GetNotesDocumentLinks();
             GetFormDocumentInfo();

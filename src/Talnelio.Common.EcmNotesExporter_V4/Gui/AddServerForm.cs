@@ -35,7 +35,7 @@ namespace Talnelio.Common.EcmNotesExporter.Gui
 
     private void buttonAddServers_Click(object sender, EventArgs e)
     {
-      _servers = textBox_ServerList.Text.Split(new[]{"\r\n"}, StringSplitOptions.RemoveEmptyEntries);
+      _servers = textBox_ServerList.Text.Split(new[]{"\r\n", "\n"}, StringSplitOptions.RemoveEmptyEntries);
 
       var serializableDictionary = new SerializableDictionary<string, string>();
       foreach (var serverName in _servers)

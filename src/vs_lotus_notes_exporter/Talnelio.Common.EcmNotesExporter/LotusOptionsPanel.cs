@@ -1582,8 +1582,8 @@ namespace Talnelio.Common.EcmNotesExporter.Gui
 		{
 			var customOptions = new CustomOptions(NsfDatabaseConnection, ExtractAsDocument, ExtractAsDataItem, ExtractAsInfoPathDocument, ExtractDocsWithoutForm, ExtractFieldHiddenByFormula, ExtractAttachmentProperties, AttachmentAsIndependentFiles, ExtractViewsAsFolders, ExtractHiddenViews, ExtractPrivateViews, ShowSystemProperties, ExportParentDocument, ExportParentDocumentProperties, ExportOneFieldAsDocument, ExtractRTFSystemProperties, SelectedRTFFieldToExport, ExportEachFieldAsDocument, DestinationFileType, FormFieldNameEntries, EnableDocLinkRedirection, DocLinkRedirectorServerName, ComputedExport, HideIfExport, DefaultWidth, RTFDefaultWidth, RTFDefaultHeight, IsAllFormsSelected, SupportVersioning, MaxVersions, ExportHtmlPassThrough, SelectHideFormFlag, CertifiedServerNames, ServerTimeZone);
 
-			Options.OptionExporterOptionPause = pauseTimePicker.Text;
-			Options.OptionExporterOptionResume = ResumeTimePicker.Text;
+			Options.OptionExporterOptionPause = pauseTimePicker.Value.ToString(pauseTimePicker.CustomFormat);
+			Options.OptionExporterOptionResume = ResumeTimePicker.Value.ToString(ResumeTimePicker.CustomFormat);
 			Options.OptionExportOptionUseAutoPauseAndResume = chkUseAutoPause.Checked;
 
 			return customOptions;
@@ -1687,6 +1687,7 @@ namespace Talnelio.Common.EcmNotesExporter.Gui
 				return;
 			}
 			var customOptions = options as CustomOptions;
+			_customOptions = customOptions;
 			radioButtonExtractAsDataItem.Checked = customOptions.ExtractAsDataItem;
 			radioButtonExtractAsDocument.Checked = customOptions.ExtractAsDocument;
 			comboBoxExportFileType.Text = GetDestinationFileTypeString(customOptions.DestinationFileType);
@@ -1923,7 +1924,7 @@ namespace Talnelio.Common.EcmNotesExporter.Gui
 			Log.WriteLine(LogLevel.Error, "dataGridViewForms_DataError", e.Exception.Message);
 		}
 
-		public SerializableDictionary<string, string> CertifiedServerNames { get => certifiedServerNames; set => certifiedServerNames = value; }
+		public SerializableDictionary<string, string> CertifiedServerNames { get => certifiedServerNames ?? (certifiedServerNames = new SerializableDictionary<string, string>()); set => certifiedServerNames = value; }
 		public string ServerTimeZone => ((MapZone)comboBoxTimeZones.SelectedItem).IANATimeZone;
 
 		private void SetTimeZoneInfo(string timeZoneInfoId)

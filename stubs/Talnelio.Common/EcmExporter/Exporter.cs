@@ -109,8 +109,9 @@ namespace Talnelio.Common.EcmExporter
     {
         private static TimeZoneInfo _selected;
 
+        /// <summary>Every zone, the local one included (Mono's list leaves out zones such as Etc/UTC).</summary>
         public static List<MapZone> ZoneStandardMaps =>
-            TimeZoneInfo.GetSystemTimeZones().Select(z => new MapZone(z.Id, z.StandardName, z.DisplayName)).ToList();
+            TimeZoneInfo.GetSystemTimeZones().Union(new[] { TimeZoneInfo.Local }).Select(z => new MapZone(z.Id, z.StandardName, z.DisplayName)).ToList();
 
         /// <summary>The IANA id of the zone the source's times are in; null or unknown means the local zone.</summary>
         public static string SelectedStandardTimeZone

@@ -177,14 +177,15 @@ EXPORT STATUS ConvertNotesBitmapRead(DWORD* ctx, WORD sig, const uint8_t* rec, D
     return NOERROR;
 }
 
-static Bytes blankGif(int w, int hgt) {
-    w = std::max(1, std::min(w, 4096));
-    hgt = std::max(1, std::min(hgt, 4096));
+// A GIF of up to four colours (palette: 0xRRGGBB) from one palette index a pixel.
+Bytes gifImage(int w, int hgt, const std::vector<DWORD>& palette, const std::vector<uint8_t>& pixels) {
     Bytes g = {'G', 'I', 'F', '8', '9', 'a'};
     put16(g, (WORD)w); put16(g, (WORD)hgt);
-    put8(g, 0x80); put8(g, 0); put8(g, 0);                     // global table of 2 colours
-    Bytes pal = {0xFF, 0xFF, 0xFF, 0, 0, 0};
-    g.insert(g.end(), pal.begin(), pal.end());
+    put8(g, 0x81); put8(g, 0); put8(g, 0);                     // global table of 4 colours
+    for (int i = 0; i < 4; i++) {
+        DWORD c = i < (int)palette.size() ? palette[i] : 0;
+        put8(g, (uint8_t)(c >> 16)); put8(g, (uint8_t)(c >> 8)); put8(g, (uint8_t)c);
+    }
     put8(g, 0x2C); put16(g, 0); put16(g, 0); put16(g, (WORD)w); put16(g, (WORD)hgt); put8(g, 0);
     put8(g, 2);                                                 // LZW minimum code size
     // 3-bit codes: CLEAR (4) before every two pixels keeps the code size from growing
@@ -192,7 +193,7 @@ static Bytes blankGif(int w, int hgt) {
     uint32_t acc = 0; int bits = 0;
     auto code = [&](uint32_t c) { acc |= c << bits; bits += 3; while (bits >= 8) { data.push_back(acc & 0xFF); acc >>= 8; bits -= 8; } };
     long px = (long)w * hgt;
-    for (long i = 0; i < px; i++) { if (i % 2 == 0) code(4); code(0); }
+    for (long i = 0; i < px; i++) { if (i % 2 == 0) code(4); code(i < (long)pixels.size() ? pixels[i] & 3 : 0); }
     code(5);                                                    // end of information
     if (bits) data.push_back(acc & 0xFF);
     for (size_t p = 0; p < data.size(); p += 255) {
@@ -202,6 +203,12 @@ static Bytes blankGif(int w, int hgt) {
     }
     put8(g, 0); put8(g, 0x3B);
     return g;
+}
+
+static Bytes blankGif(int w, int hgt) {
+    w = std::max(1, std::min(w, 4096));
+    hgt = std::max(1, std::min(hgt, 4096));
+    return gifImage(w, hgt, {0xFFFFFF}, {});
 }
 
 typedef STATUS (*BitmapWriter)(void* ctx, const uint8_t* bytes, DWORD count, DWORD total);

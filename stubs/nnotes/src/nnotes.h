@@ -193,3 +193,4 @@ Bytes buildDocumentInfo(const json& desc);                                  // f
 void cdAppendRecord(Bytes& out, const uint8_t* rec, size_t len);           // append + pad to even
 WORD odsLength(WORD type);
 std::string renderPlainText(const uint8_t* p, size_t len);                  // text of a CD stream
+Bytes gifImage(int w, int h, const std::vector<DWORD>& palette, const std::vector<uint8_t>& pixels);   // up to 4 colours

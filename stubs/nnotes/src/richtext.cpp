@@ -266,6 +266,19 @@ struct Builder {
     }
     void hotspotEnd() { record(body, SIG_V4HOTSPOTEND, {}); }
 
+    // The icon the Notes client shows in an attachment hotspot, stored as a GIF image: a page with a folded corner.
+    void fileIcon() {
+        const int W = 32, L = 7, R = 24, T = 2, B = 29, F = 7;
+        std::vector<uint8_t> px(W * W, 0);                   // 0 white, 1 black, 2 grey, 3 blue
+        for (int y = T; y <= B; y++)
+            for (int x = L; x <= R; x++) {
+                int fx = x - (R - F), fy = y - T;          // inside the folded corner when both are in [0, F)
+                if (fx > 0 && fy < F) px[y * W + x] = fx > fy ? 0 : fx == fy || y == T + F - 1 ? 1 : 2;
+                else px[y * W + x] = x == L || x == R || y == T || y == B ? 1 : (y - T) % 4 == 0 && y > T + F && x > L + 2 && x < R - 2 ? 3 : 0;
+            }
+        imageRecords(gifImage(W, W, {0xFFFFFF, 0x000000, 0xC0C0C0, 0x3060C0}, px), 1, W, W);
+    }
+
     const Note* noteRef(const std::string& key) {
         if (!ctx.byKey) return nullptr;
         std::string k = lower(key);
@@ -332,6 +345,11 @@ struct Builder {
             }
         } else { err = "unknown image format: " + file; return; }
         if (o.is_object()) { w = (WORD)o.value("width", (int)w); h = (WORD)o.value("height", (int)h); }
+        imageRecords(data, type, w, h);
+    }
+
+    // CDGRAPHIC, CDIMAGEHEADER and CDIMAGESEGMENTs for image data of the given type and size (pixels)
+    void imageRecords(const Bytes& data, WORD type, WORD w, WORD h) {
         const size_t seg = 10240;
         DWORD segs = (DWORD)((data.size() + seg - 1) / seg);
         Bytes g;                                   // CDGRAPHIC: DestSize in twips
@@ -427,6 +445,7 @@ struct Builder {
             Bytes d;
             putStr(d, uniq); put8(d, 0); putStr(d, orig); put8(d, 0);
             hotspotBegin(4, 0x00000009, d);         // RUNFLAG_BEGIN | RUNFLAG_NOBORDER
+            fileIcon();
             if (r.contains("label")) text(r["label"].get<std::string>(), pf);
             hotspotEnd();
             return;

@@ -23,7 +23,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
             var fs = (FONT_STYLE)cdTexrRef.FontID.Attrib;
             var separator = new[] { '\0' };
             var substrings = txt.Split(separator);
-            var textStartedWithNulls = txt.StartsWith("\0");
+            var textStartedWithNulls = txt.StartsWith("\0", StringComparison.Ordinal);
 
 
             var font = new Font(_doc.GetFontFace(cdTexrRef.FontID.Face),

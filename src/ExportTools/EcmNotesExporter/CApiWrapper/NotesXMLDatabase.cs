@@ -1470,10 +1470,9 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		/// </summary>
 		private static void CheckReaderPermissions(AclAccessLevel aclAccessLevel, ref ushort wAccessFlags)
 		{
-			if (aclAccessLevel == AclAccessLevel.Reader
-				&& Convert.ToUInt16(wAccessFlags & 512) != 512)
+			if (aclAccessLevel == AclAccessLevel.Reader)
 			{
-				wAccessFlags = Convert.ToUInt16(wAccessFlags | 512);
+				wAccessFlags = Convert.ToUInt16(wAccessFlags | 1 | 4 | 512);
 			}
 		}
 
@@ -1486,21 +1485,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		{
 			if (aclAccessLevel == AclAccessLevel.Depositor)
 			{
-				if (wAccessFlags == 0 || wAccessFlags == 32)
-				{
-					wAccessFlags = 1572;
-				}
-				if (wAccessFlags == Convert.ToUInt16(32770))
-				{
-					wAccessFlags = Convert.ToUInt16(wAccessFlags
-										| 4
-										| 512
-										| 1024);
-				}
-				if (wAccessFlags == 64)
-				{
-					wAccessFlags = 1604;
-				}
+				wAccessFlags = Convert.ToUInt16(wAccessFlags
+									| 4
+									| 512
+									| 1024);
 			}
 		}
 
@@ -1513,22 +1501,9 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		{
 			if (aclAccessLevel == AclAccessLevel.Editor)
 			{
-				if (wAccessFlags == 0 || wAccessFlags == 32)
-				{
-					wAccessFlags = 1568;
-				}
-
-				if (wAccessFlags == Convert.ToUInt16(0x8002))
-				{
-					wAccessFlags = Convert.ToUInt16(wAccessFlags
-										| 512
-										| 1024);
-				}
-
-				if (wAccessFlags == 64)
-				{
-					wAccessFlags = 1600;
-				}
+				wAccessFlags = Convert.ToUInt16(wAccessFlags
+									| 512
+									| 1024);
 			}
 		}
 
@@ -1555,27 +1530,12 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		{
 			if (aclAccessLevel == AclAccessLevel.Designer)
 			{
-				if (wAccessFlags == 0 || wAccessFlags == 32)
-				{
-					wAccessFlags = 1720;
-					return;
-				}
-
-				if (wAccessFlags == Convert.ToUInt16(32770))
-				{
-					wAccessFlags = Convert.ToUInt16(wAccessFlags
-										| 128
-										| 8
-										| 16
-										| 512
-										| 1024);
-					return;
-				}
-
-				if (wAccessFlags == 64)
-				{
-					wAccessFlags = 1752;
-				}
+				wAccessFlags = Convert.ToUInt16(wAccessFlags
+									| 128
+									| 8
+									| 16
+									| 512
+									| 1024);
 			}
 		}
 
@@ -1586,29 +1546,13 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		{
 			if (aclAccessLevel == AclAccessLevel.Manager)
 			{
-				if (wAccessFlags == 32
-					|| wAccessFlags == 0)
-				{
-					wAccessFlags = 1976;
-					return;
-				}
-
-				if (wAccessFlags == Convert.ToUInt16(32770))
-				{
-					wAccessFlags = Convert.ToUInt16(wAccessFlags
-										| 128
-										| 256
-										| 8
-										| 16
-										| 512
-										| 1024);
-					return;
-				}
-
-				if (wAccessFlags == 64)
-				{
-					wAccessFlags = 2008;
-				}
+				wAccessFlags = Convert.ToUInt16(wAccessFlags
+									| 128
+									| 256
+									| 8
+									| 16
+									| 512
+									| 1024);
 			}
 		}
 

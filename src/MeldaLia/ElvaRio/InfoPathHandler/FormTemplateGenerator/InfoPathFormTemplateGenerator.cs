@@ -42,7 +42,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
             _formTemplate.FormName = formName;
             _formTemplate.FormID = formNoteId.ToString("X");
             string fileFieldName;
-            if (cOptions.FormFieldNameEntries.TryGetValue(originalFormName, out fileFieldName))
+            if (cOptions.FormFieldNameEntries != null && cOptions.FormFieldNameEntries.TryGetValue(originalFormName, out fileFieldName))
                 _formTemplate.FileFieldName = fileFieldName;
 
             _cOptions = cOptions;

@@ -652,7 +652,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 }
                 else
                 {
-                    Image image = new Image(imageWidth, imageHeight, ImageType.BMP, imgPath, false, false, "Document Link",null, null);
+                    Image image = new Image(imageHeight, imageWidth, ImageType.BMP, imgPath, false, false, "Document Link",null, null);
                     run.Image = image; 
                 }
 

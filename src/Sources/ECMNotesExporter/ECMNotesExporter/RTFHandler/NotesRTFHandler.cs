@@ -262,7 +262,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 if (_psi.StopSignaled)
                     break;
                 _docLinks.Add((NOTELINK)Marshal.PtrToStructure(recordPtr, typeof(NOTELINK)));
-                recordPtr = (IntPtr)((int)recordPtr + Marshal.SizeOf(typeof(NOTELINK)));
+                recordPtr = (IntPtr)((long)recordPtr + Marshal.SizeOf(typeof(NOTELINK)));
             }
         }
 

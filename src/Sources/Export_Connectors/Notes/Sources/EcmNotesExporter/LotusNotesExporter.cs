@@ -436,8 +436,6 @@ namespace Talnelio.Common.EcmNotesExporter
             AddPropertyValue(imageFolder, TitleProperty, "InfoPath image folder");
             AddPropertyValue(imageFolder, ItemExtractionModeProperty, ItemExtractionMode);
             folders.Add(imageFolder);
-
-            folders.Add(imageFolder);
         }
 
         private Folder[] AddNotesImageFolders(Folder imageRootFolder)
