@@ -97,6 +97,24 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
         }
 
         [Fact]
+        public void ARepeatingCalendarEntryIsARecurringDataItem()
+        {
+            using (OpenExporter notes = Open("ExtractAsDocument='false' ExtractAsDataItem='true'"))
+            {
+                Item[] calendar = Items(notes, "Calendar");
+                var weekly = (DataItem)calendar.Single(i => i.Href == "00000922");
+                Assert.True(weekly.SupportRecurring);
+                Assert.Equal(true, weekly.GetPropertyValue("isRecurring"));
+                Assert.Equal("<recurrence><rule><firstDayOfWeek>mo</firstDayOfWeek><repeat><weekly mo=\"TRUE\" we=\"TRUE\" weekFrequency=\"1\" /></repeat><repeatInstances>2</repeatInstances></rule></recurrence>",
+                    weekly.GetPropertyValue("Recurrence"));
+                Assert.Equal(new DateTime(2024, 3, 4, 10, 0, 0), weekly.GetPropertyValue("startTime"));
+                Item single = calendar.Single(i => i.Href == "00000926");
+                Assert.Null(single.GetPropertyValue("isRecurring"));
+                Assert.Equal(new DateTime(2024, 3, 8, 13, 0, 0), single.GetPropertyValue("startTime"));
+            }
+        }
+
+        [Fact]
         public void FiltersKeepTheMatchingItems()
         {
             using (OpenExporter notes = Open(""))

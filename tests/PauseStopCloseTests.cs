@@ -72,5 +72,31 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
                 Assert.Same(notes.Exporter.ExecutionReport, report);
             }
         }
+
+        [Fact]
+        public void TheExecutionReportHoldsTheRunsEntriesAndAnErrorForABrokenDocument()
+        {
+            string database = Path.Combine(Path.GetTempPath(), "broken-" + Guid.NewGuid().ToString("N") + ".nsf");
+            File.WriteAllText(database, "{\"title\": \"Broken\", \"notes\": [" +
+                "{\"id\": \"0x0106\", \"class\": \"form\", \"items\": [{\"$TITLE\": \"Memo\"}, {\"$BODY\": {\"richtext\": [\"Memo\"]}}]}," +
+                "{\"id\": \"0x010A\", \"class\": \"view\", \"default\": true, \"items\": [{\"$TITLE\": \"Memos\"}, {\"$FORMULA\": {\"formula\": \"SELECT @All\"}}]}," +
+                "{\"id\": \"0x0902\", \"items\": [{\"Form\": \"Memo\"}]}," +
+                "{\"id\": \"0x0906\", \"items\": [{\"Form\": \"Memo\"}, {\"$FILE\": {\"file\": \"lost.txt\"}}]}]}");
+            try
+            {
+                using (var notes = new OpenExporter("<CustomOptions NotesDBFullName='" + database + "' ExtractAttachmentsAsSeparateFile='true'/>"))
+                {
+                    Folder root = notes.Exporter.GetRootFolders().Single();
+                    Assert.Equal(2, notes.Exporter.GetFolderItems(root, null, false, -1).Length);
+                    Assert.Contains(notes.Exporter.ExecutionReport.Entries, entry => entry.Message == "Found 2 item(s) in the folder to be extracted.");
+                    Assert.Contains(notes.Exporter.ExecutionReport.Entries, entry => entry.Type == ExecutionReportEntryType.Error &&
+                        entry.Message.StartsWith("Failed extracting attachment 'lost.txt'") && entry.Message.Contains("'00000906'"));
+                }
+            }
+            finally
+            {
+                File.Delete(database);
+            }
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Aspose.Words.Drawing;
 using Aspose.Words.Saving;
@@ -92,11 +93,32 @@ namespace Aspose.Words
                 string converted = Directory.GetFiles(outDir).FirstOrDefault();
                 if (converted == null) throw new InvalidOperationException("LibreOffice did not convert '" + _path + "': " + error);
                 File.Copy(converted, fileName, true);
+                if (saveFormat == SaveFormat.Html) SaveAsAsposeHtml(fileName);
             }
             finally
             {
                 Directory.Delete(outDir, true);
             }
+        }
+
+        /// <summary>
+        /// Writes the HTML as Aspose.Words does: no DOCTYPE or XHTML namespace, and the images in files beside it
+        /// ("name.001.png"), named in their src.
+        /// </summary>
+        private static void SaveAsAsposeHtml(string htmlFile)
+        {
+            int count = 0;
+            string html = File.ReadAllText(htmlFile);
+            html = Regex.Replace(html, "<!DOCTYPE[^>]*>", "").Replace(" xmlns=\"http://www.w3.org/1999/xhtml\"", "");
+            html = Regex.Replace(html, "src=\"data:(?:image/\\w+)?;base64,([^\"]+)\"", image =>
+            {
+                byte[] data = Convert.FromBase64String(image.Groups[1].Value);
+                string extension = data[0] == 'G' ? "gif" : data[0] == 0x89 ? "png" : data[0] == 0xFF ? "jpeg" : "bmp";
+                string name = string.Format("{0}.{1:000}.{2}", Path.GetFileNameWithoutExtension(htmlFile), ++count, extension);
+                File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(htmlFile)), name), data);
+                return "src=\"" + name + "\"";
+            });
+            File.WriteAllText(htmlFile, html);
         }
 
         /// <summary>The shapes of the document (VML shapes of embedded objects and pictures).</summary>

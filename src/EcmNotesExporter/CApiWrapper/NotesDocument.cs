@@ -1786,7 +1786,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 }
 
                 string tmpOleStore = NotesTempStoreManager.GetFreeTmpStore();
-                string tmpHtmlOleDestination = tmpOleStore + "\\" + tempFileName.Substring(tempFileName.LastIndexOf("\\") + 1) + ".html";
+                string tmpHtmlOleDestination = Path.Combine(tmpOleStore, Path.GetFileName(tempFileName) + ".html");
 
                 AsposeUtils.ConvertToType(tempFileName, tmpHtmlOleDestination, OutputFileType.HTML);
                 AsposeUtils.ExtractFileFromOle(tempFileName, ole, this.ID, _attachments, notesHTMLHandler, tmpHtmlOleDestination);

@@ -232,8 +232,8 @@ struct Loader {
         std::string name = v["file"], source = v.value("source", name);
         it.fileSource = db.filesDir + "/" + source;
         it.fileEncrypted = v.value("encrypted", false);
-        struct stat st;
-        if (stat(it.fileSource.c_str(), &st) != 0) { err = "attachment file not found: " + it.fileSource; return false; }
+        struct stat st = {};
+        stat(it.fileSource.c_str(), &st);            // a missing file loads; extracting it fails (ERR_NOEXIST)
         std::string host = lower(v.value("host", "msdos"));
         WORD hostType = host == "ole" ? 0x0100 : host == "mac" ? 0x0200 : host == "hpfs" ? 0x0400 : host == "olelib" ? 0x0500
                       : host == "stream" ? 0x0900 : 0x0000;

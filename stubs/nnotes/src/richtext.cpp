@@ -393,11 +393,11 @@ struct Builder {
         }
         if (o.value("protected", false)) flags |= FPROTECTED;
         if (o.value("shared", false)) flags |= FREFERENCE;
-        if (type == "keywords" || type == "names" || type == "readers" || type == "authors") {
-            Bytes ext;                              // CDEXTFIELD: keyword UI and entry helper
+        if (type == "keywords" || type == "names" || type == "readers" || type == "authors" || type == "timezone") {
+            Bytes ext;                              // CDEXTFIELD: keyword UI, time zone control and entry helper
             DWORD f1 = ui == "combo" ? 0x40000000u : ui == "list" ? 0x80000000u : 0;
-            put32(ext, f1); put32(ext, 0);
-            put16(ext, type == "keywords" ? 0 : 1);  // FIELD_HELPER_ADDRDLG for names fields
+            put32(ext, f1); put32(ext, type == "timezone" ? 0x00000800u : 0);   // FEXT_TIMEZONE
+            put16(ext, type == "keywords" || type == "timezone" ? 0 : 1);  // FIELD_HELPER_ADDRDLG for names fields
             put16(ext, 0); put16(ext, 0); put16(ext, 0);
             record(body, SIG_EXT_FIELD, ext);
         }

@@ -455,7 +455,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormGenerator
             }
             if (field.IPFieldType == InfoPathFieldType.Calendar ||
                 (field.IPFieldType == InfoPathFieldType.TextBox &&
-                 field.IPTextBoxType == InfoPathFieldTextType.Decimal))
+                 (field.IPTextBoxType == InfoPathFieldTextType.Decimal || field.IPTextBoxType == InfoPathFieldTextType.Date || field.IPTextBoxType == InfoPathFieldTextType.Time)))
             {
                 if (string.IsNullOrEmpty(basicElement.Value))
                     basicElement.Attributes.Add("xsi", "nil", "http://www.w3.org/2001/XMLSchema-instance", "true");
@@ -510,7 +510,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormGenerator
                 }
                 else if (_labelsToData[key] != null)
                 {
-                    values.Add(XmlUtils.GetValidXmlString(_labelsToData[key].ToString(), " "));
+                    values.Add(GetFormattedDateTimeValue(field, XmlUtils.GetValidXmlString(_labelsToData[key].ToString(), " ")));
                 }
             }
             List<FieldElement> fieldElements = new List<FieldElement>(0);

@@ -246,7 +246,8 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
             if (field.IPFieldType == InfoPathFieldType.TextBox)
             {
                 if (field.IPTextBoxType == InfoPathFieldTextType.Decimal ||
-                    field.IPTextBoxType == InfoPathFieldTextType.Currency)
+                    field.IPTextBoxType == InfoPathFieldTextType.Currency ||
+                    field.IPTextBoxType == InfoPathFieldTextType.Date || field.IPTextBoxType == InfoPathFieldTextType.Time)
                 {
                     element.Attributes.Add("nillable", "true");
 

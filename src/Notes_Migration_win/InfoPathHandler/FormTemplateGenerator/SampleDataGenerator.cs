@@ -125,7 +125,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                         }
                         if (field.IPFieldType == InfoPathFieldType.CheckBox)
                         {
-                            fieldName.Value = field.CheckState.ToLower();
+                            fieldName.Value = "false";
                         }
                         fieldsList.Add(fieldName);
                     }

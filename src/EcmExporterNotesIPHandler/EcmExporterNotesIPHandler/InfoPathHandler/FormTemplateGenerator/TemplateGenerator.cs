@@ -177,7 +177,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                     {
                         FieldElement element = BuildBasicElement(ipField);
                         if (ipField.IPFieldType == InfoPathFieldType.CheckBox)
-                            element.Value = ipField.CheckState.ToLower();
+                            element.Value = "false";
                         list.Add(element);
                     }
                 }
@@ -194,7 +194,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
         {
             FieldElement element;
             element = new FieldElement(field.Name, "my", MyXSDSchemaUri);
-            if (field.IPFieldType == InfoPathFieldType.Calendar || field.IPFieldType == InfoPathFieldType.Attachment || (field.IPFieldType == InfoPathFieldType.TextBox && field.IPTextBoxType == InfoPathFieldTextType.Decimal))
+            if (field.IPFieldType == InfoPathFieldType.Calendar || field.IPFieldType == InfoPathFieldType.Attachment || (field.IPFieldType == InfoPathFieldType.TextBox && (field.IPTextBoxType == InfoPathFieldTextType.Decimal || field.IPTextBoxType == InfoPathFieldTextType.Date || field.IPTextBoxType == InfoPathFieldTextType.Time)))
             {
                 element.Attributes.Add("xsi", "nil", "http://www.w3.org/2001/XMLSchema-instance", true.ToString().ToLower());
                 element.Attributes.Add("xmlns", "xsi", null, "http://www.w3.org/2001/XMLSchema-instance");
