@@ -46,13 +46,13 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
             }).ToArray();
         }
 
-        /// <summary>Downloads each data item's attachments as the wizard does: "item/title" → bytes.</summary>
+        /// <summary>Downloads each data item's attachments as the wizard does: "item/title" → bytes (the files; the images of the HTML value, "tmp….tmp.001.png", are left out).</summary>
         private string[] DownloadDataItemAttachments(OpenExporter notes)
         {
             return Items(notes).OfType<NotesDataItem>().SelectMany(item =>
             {
                 Assert.True(notes.Exporter.DownloadAttachments(item, _output, item.Name, true));
-                return item.Attachments.Select(a => item.Href + "/" + a.Title + " " + File.ReadAllText(Path.Combine(_output, a.PhysicalPath)));
+                return item.Attachments.Where(a => !a.Title.Contains(".tmp.")).Select(a => item.Href + "/" + a.Title + " " + File.ReadAllText(Path.Combine(_output, a.PhysicalPath)));
             }).ToArray();
         }
 

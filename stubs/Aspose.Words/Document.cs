@@ -102,13 +102,21 @@ namespace Aspose.Words
         }
 
         /// <summary>
-        /// Writes the HTML as Aspose.Words does: no DOCTYPE or XHTML namespace, and the images in files beside it
-        /// ("name.001.png"), named in their src.
+        /// Writes the HTML as Aspose.Words does: no DOCTYPE or XHTML namespace, the images in files beside it
+        /// ("name.001.png"), named in their src, and each picture's description (docPr descr, or a VML shape's alt) as its alt text.
         /// </summary>
-        private static void SaveAsAsposeHtml(string htmlFile)
+        private void SaveAsAsposeHtml(string htmlFile)
         {
-            int count = 0;
+            int count = 0, picture = 0;
+            string[] descriptions;
+            using (WordprocessingDocument package = WordprocessingDocument.Open(_path, false))
+            using (Stream stream = package.MainDocumentPart.GetStream())
+                descriptions = XDocument.Load(stream).Descendants()
+                    .Where(e => e.Name == XName.Get("docPr", "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing") || e.Name == XName.Get("shape", "urn:schemas-microsoft-com:vml"))
+                    .Select(e => (string)e.Attribute("descr") ?? (string)e.Attribute("alt") ?? "").ToArray();
             string html = File.ReadAllText(htmlFile);
+            html = Regex.Replace(html, "(<img [^>]*?alt=)\"\"", img => picture < descriptions.Length
+                ? img.Groups[1].Value + "\"" + System.Security.SecurityElement.Escape(descriptions[picture++]) + "\"" : img.Value);
             html = Regex.Replace(html, "<!DOCTYPE[^>]*>", "").Replace(" xmlns=\"http://www.w3.org/1999/xhtml\"", "");
             html = Regex.Replace(html, "src=\"data:(?:image/\\w+)?;base64,([^\"]+)\"", image =>
             {

@@ -175,6 +175,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                 else
                 {
                     meridianInfo = "";
+                    retVal = retVal.Replace("hh", "HH");
                 }
             }
 

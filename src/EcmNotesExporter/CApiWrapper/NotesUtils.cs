@@ -1256,7 +1256,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                             string modifiedFileValue;
                             if (attachments.TryGetValue(fileValue, out fileNameWithPath))
                             {
-                                modifiedFileValue = fileNameWithPath.Substring(fileNameWithPath.LastIndexOfAny(new char[] { '\\' }) + 1);
+                                modifiedFileValue = Path.GetFileName(fileNameWithPath);
                             }
                             else
                             {

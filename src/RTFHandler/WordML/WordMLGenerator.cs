@@ -365,6 +365,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
 
             writer.WriteStartElement("spacing", wordmlNamespace);
             writer.WriteAttributeString("line", wordmlNamespace, "240");
+            writer.WriteAttributeString("lineRule", wordmlNamespace, "auto");
             writer.WriteAttributeString("after", wordmlNamespace, "0");
             writer.WriteEndElement();
 
@@ -450,6 +451,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
 
             writer.WriteStartElement("spacing", wordmlNamespace);
             writer.WriteAttributeString("line", wordmlNamespace, (LINE_SPACING_CONVERTOR * parDef.LineSpacing).ToString());
+            writer.WriteAttributeString("lineRule", wordmlNamespace, "auto");
             writer.WriteAttributeString("after", wordmlNamespace, (PARAGRAPH_SPACING_CONVERTOR * parDef.ParAfter).ToString());
             writer.WriteAttributeString("before", wordmlNamespace, (LINE_SPACING_CONVERTOR * parDef.ParBefore).ToString());
             writer.WriteEndElement();
