@@ -113,14 +113,19 @@ EXPORT STATUS NSFDbReplicaInfoGet(uint64_t h, DBREPLICAINFO* r) {
     return NOERROR;
 }
 
-static void listFiles(const std::string& dir, std::vector<std::string>& out) {
-    DIR* d = opendir(dir.c_str());
-    if (!d) return;
+// The names in a directory, sorted, without the hidden ones (none where it can't be read)
+static std::vector<std::string> sortedNames(const std::string& dir) {
     std::vector<std::string> names;
+    DIR* d = opendir(dir.c_str());
+    if (!d) return names;
     while (dirent* e = readdir(d)) if (e->d_name[0] != '.') names.push_back(e->d_name);
     closedir(d);
     std::sort(names.begin(), names.end());
-    for (auto& n : names) {
+    return names;
+}
+
+static void listFiles(const std::string& dir, std::vector<std::string>& out) {
+    for (auto& n : sortedNames(dir)) {
         std::string p = dir + "/" + n;
         struct stat st;
         if (stat(p.c_str(), &st) != 0) continue;
@@ -214,13 +219,7 @@ static STATUS searchFiles(const std::string& dir, WORD fileType, SearchProc cb, 
     std::string root = dataDir();
     std::vector<std::pair<std::string, bool>> entries;                  // path, is directory
     std::function<void(const std::string&)> walk = [&](const std::string& d) {
-        DIR* h = opendir(d.c_str());
-        if (!h) return;
-        std::vector<std::string> names;
-        while (dirent* e = readdir(h)) if (e->d_name[0] != '.') names.push_back(e->d_name);
-        closedir(h);
-        std::sort(names.begin(), names.end());
-        for (auto& n : names) {
+        for (auto& n : sortedNames(d)) {
             std::string p = d + "/" + n, l = lower(n);
             struct stat st;
             if (stat(p.c_str(), &st) != 0) continue;

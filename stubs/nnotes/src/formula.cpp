@@ -134,50 +134,25 @@ struct Parser {
         return expr();
     }
 
-    NodeP expr() {                                   // & and | (lowest, left to right)
-        auto l = notExpr();
-        while (l && (isOp("&") || isOp("|"))) {
+    // One level of binary operators, left to right: next (op next)*.
+    NodeP binary(std::initializer_list<const char*> ops, NodeP (Parser::*next)()) {
+        auto l = (this->*next)();
+        while (l && std::any_of(ops.begin(), ops.end(), [&](const char* o) { return isOp(o); })) {
             auto n = node(Node::Binary); n->op = cur().s; i++;
-            auto r = notExpr();
+            auto r = (this->*next)();
             if (!r) return nullptr;
             n->kids = {l, r}; l = n;
         }
         return l;
     }
+    NodeP expr() { return binary({"&", "|"}, &Parser::notExpr); }     // lowest
     NodeP notExpr() {
         if (isOp("!")) { i++; auto n = node(Node::Unary); n->op = "!"; auto e = notExpr(); if (!e) return nullptr; n->kids.push_back(e); return n; }
         return cmpExpr();
     }
-    NodeP cmpExpr() {
-        auto l = addExpr();
-        while (l && (isOp("=") || isOp("!=") || isOp("<") || isOp(">") || isOp("<=") || isOp(">="))) {
-            auto n = node(Node::Binary); n->op = cur().s; i++;
-            auto r = addExpr();
-            if (!r) return nullptr;
-            n->kids = {l, r}; l = n;
-        }
-        return l;
-    }
-    NodeP addExpr() {
-        auto l = mulExpr();
-        while (l && (isOp("+") || isOp("-"))) {
-            auto n = node(Node::Binary); n->op = cur().s; i++;
-            auto r = mulExpr();
-            if (!r) return nullptr;
-            n->kids = {l, r}; l = n;
-        }
-        return l;
-    }
-    NodeP mulExpr() {
-        auto l = unary();
-        while (l && (isOp("*") || isOp("/"))) {
-            auto n = node(Node::Binary); n->op = cur().s; i++;
-            auto r = unary();
-            if (!r) return nullptr;
-            n->kids = {l, r}; l = n;
-        }
-        return l;
-    }
+    NodeP cmpExpr() { return binary({"=", "!=", "<", ">", "<=", ">="}, &Parser::addExpr); }
+    NodeP addExpr() { return binary({"+", "-"}, &Parser::mulExpr); }
+    NodeP mulExpr() { return binary({"*", "/"}, &Parser::unary); }
     NodeP unary() {
         if (isOp("-") || isOp("+")) {
             auto n = node(Node::Unary); n->op = cur().s; i++;
@@ -188,16 +163,7 @@ struct Parser {
         }
         return listExpr();
     }
-    NodeP listExpr() {
-        auto l = primary();
-        while (l && isOp(":")) {
-            auto n = node(Node::Binary); n->op = ":"; i++;
-            auto r = primary();
-            if (!r) return nullptr;
-            n->kids = {l, r}; l = n;
-        }
-        return l;
-    }
+    NodeP listExpr() { return binary({":"}, &Parser::primary); }
     NodeP primary() {
         const Tok& t = cur();
         switch (t.k) {
