@@ -1,6 +1,7 @@
 // The start: does the export wizard's part with the plug-in's real classes. Console: reads a job's options
 // XML and exports the database to a folder. --gui: shows the options page as the wizard's page, then exports.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -73,14 +74,16 @@ namespace NotesExportExample
                 if (!exporter.Connect(null, null, null, true))
                     throw new InvalidOperationException("Lotus Notes could not be found on this machine.");
                 exporter.Init();
-                foreach (Folder root in exporter.GetRootFolders())
-                    ExportFolder(exporter, root, Path.Combine(outputFolder, root.Name));
+                // The root folders first: they read the forms, and the documents are written against the templates.
+                var roots = new List<Folder>(exporter.GetRootFolders());
                 string templates = Path.Combine(outputFolder, "Templates");
                 foreach (Template template in exporter.GetTemplates())
                 {
                     Directory.CreateDirectory(templates);
                     exporter.DownloadItem(template, templates, template.Title + "." + template.Extension);
                 }
+                foreach (Folder root in roots)
+                    ExportFolder(exporter, root, outputFolder);
                 return true;
             }
             finally
@@ -91,13 +94,17 @@ namespace NotesExportExample
             }
         }
 
-        private static void ExportFolder(LotusNotesExporter exporter, Folder folder, string path)
+        private static void ExportFolder(LotusNotesExporter exporter, Folder folder, string outputFolder)
         {
-            Directory.CreateDirectory(path);
+            Directory.CreateDirectory(Path.Combine(outputFolder, folder.Path));
             Console.WriteLine("{0} ({1} ACL entries)", folder.Path, exporter.GetFolderACL(folder)?.Count ?? 0);
             foreach (Item item in exporter.GetFolderItems(folder, null, false, -1))
             {
-                string error;
+                // An item goes into its parent's folder; a version whose name is taken, into a folder named by its Href.
+                string error, path = Path.Combine(outputFolder, item.Parent.Path);
+                if (File.Exists(Path.Combine(path, item.Name)))
+                    path = Path.Combine(path, item.Href);
+                Directory.CreateDirectory(path);
                 if (item is DataItem)
                     exporter.DownloadAttachments(item, path, item.Name, true);
                 else if (!exporter.DownloadItem(folder, item, path, item.Name, out error))
@@ -105,7 +112,7 @@ namespace NotesExportExample
                 Console.WriteLine("  {0} ({1} ACL entries)", item.Name, exporter.GetItemACL(item)?.Count ?? 0);
             }
             foreach (Folder child in exporter.GetSubFolders(folder))
-                ExportFolder(exporter, child, Path.Combine(path, child.Name));
+                ExportFolder(exporter, child, outputFolder);
         }
     }
 }
