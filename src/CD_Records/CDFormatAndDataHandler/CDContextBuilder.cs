@@ -647,7 +647,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
         /// <returns>TimeZoneFormatter</returns>
         internal static TimeZoneFormatter GetCDContextTime(TFMT tfmt, string dateTimeString, object value)
         {
-            TimeZoneFormatter timeZoneFormatter = new TimeZoneFormatter();
+            TimeZoneFormatter timeZoneFormatter = new TimeZoneFormatter() { DateTime = dateTimeString };
             if (tfmt.Structure % 4 == 0 || tfmt.Zone == 0)
             {
                 timeZoneFormatter.DateTime = dateTimeString;
