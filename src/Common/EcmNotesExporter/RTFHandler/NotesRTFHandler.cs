@@ -354,7 +354,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
             if ((flags2 & ParagraphFlags2.PABFLAG2_RM_DEFAULT) != ParagraphFlags2.PABFLAG2_RM_DEFAULT)
             {
-                if (_doc.CurrentTable != null && ((flags2 & ParagraphFlags2.PABFLAG2_RM_OFFSET) == ParagraphFlags2.PABFLAG2_RM_OFFSET))
+                if (_doc.CurrentTable != null && _doc.CurrentTable.CurrentCell != null && ((flags2 & ParagraphFlags2.PABFLAG2_RM_OFFSET) == ParagraphFlags2.PABFLAG2_RM_OFFSET))
                 {
                     var w = MAXRTMARGIN - parDef.RightMargin + _doc.CurrentTable.CurrentCell.RightMargin;
                     rightMargin = new ParagraphDefinition.Margin((w >= MINRTMARGIN && w <= MAXRTMARGIN) ? w : 0, 0);
