@@ -201,7 +201,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                     NotesForm notesF;
                     string sf = subform;
                     if (sf.Contains("|"))
-                        sf = sf.Substring(0, sf.IndexOf('|')-1);
+                        sf = sf.Substring(0, sf.IndexOf('|'));
                     if(dict.TryGetValue(sf, out notesF))
                         ls.Add(notesF);
                 }
