@@ -235,7 +235,7 @@ namespace Talnelio.Common.EcmNotesExporter
                                     {
                                         xn.Attributes["visibility"].Value = "visible";
                                     }
-                                    xDoc.Save(workbookPart.GetStream());
+                                    xDoc.Save(workbookPart.GetStream(FileMode.Create, FileAccess.Write));
 
                                 }
                             }
