@@ -792,7 +792,8 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
         writer.WriteEndElement();
         writer.WriteEndElement();//end of attribute
         writer.WriteStartElement("xsl", "if", XslSchemaUri);
-        writer.WriteAttributeString("test", "my:" + keyword.Name + "=\"" + value + "\"");
+        string quote = value.Contains("\"") ? "'" : "\"";
+        writer.WriteAttributeString("test", "my:" + keyword.Name + "=" + quote + value + quote);
         writer.WriteStartElement("xsl", "attribute", XslSchemaUri);
         writer.WriteAttributeString("name", "CHECKED");
         writer.WriteValue("CHECKED");
@@ -1182,6 +1183,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
       {
         style += "background-color:" + table.BackgroundColor.ToArgb().ToString("X8").Substring(2) + "; ";
       }
+      writer.WriteAttributeString("style", style);
       int rowIndex = 0;
       foreach (Row row in table.Rows)
       {
@@ -2227,6 +2229,8 @@ Formula used:
       writer.WriteStartElement("xsl", "when", XslSchemaUri);
       
       if (field.IPFieldType == InfoPathFieldType.DropDownListBox ||
+          field.IPFieldType == InfoPathFieldType.DialogListBox ||
+          field.IPFieldType == InfoPathFieldType.TimeZone ||
           field.IPFieldType == InfoPathFieldType.CheckBox)
       {
         writer.WriteAttributeString("test", string.Format("my:{0} != {1}", field.Name,
