@@ -10,6 +10,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler
         private readonly string _rootElementName;
         private readonly List<InfoPathField> _ipFields;
         private readonly bool _supportAttachment;
+        private bool _nodeOpened;
         public XmlEngineBase()
         {
         }
@@ -48,6 +49,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler
         public void CreateNodes(NoteXmlWriter writer, FieldElement element)
         {
             CreateNode(writer, element);
+            var opened = _nodeOpened;
 
             if (element == null || element.ChildElements.Count == 0) return;
 
@@ -62,8 +64,10 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler
                 {
                     Log.WriteLine(LogLevel.Error, typeof(XmlEngineBase), "Failed to create nodes with element name {0} Form Template Name {1}", element.Name, FormTemplateName, ex);
                 }
-                CloseNode(writer);
+                if (_nodeOpened)
+                    CloseNode(writer);
             }
+            _nodeOpened = opened;
 
         }
 
@@ -74,6 +78,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler
 
         private void CreateNode(NoteXmlWriter writer, FieldElement element)
         {
+            _nodeOpened = false;
             try
             {
                 if (string.IsNullOrEmpty(element.Name))
@@ -84,6 +89,7 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler
                     return;
                 }
                 writer.WriteStartElement(element.Prefix, element.Name, element.PrefixUri);
+                _nodeOpened = true;
                 if (element.Attributes != null && element.Attributes.Count > 0)
                 {
                     foreach (var attr in element.Attributes)
