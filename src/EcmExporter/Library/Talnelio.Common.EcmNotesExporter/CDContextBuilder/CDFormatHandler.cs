@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 
 
 namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
@@ -47,7 +48,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 			{
 				case CApiWrapper.NFMTFORMAT.NFMT_CURRENCY:
 					if (isComma)
-						strBuilder.Insert(0, "0,00");
+						strBuilder.Insert(0, "#,##");
 					strBuilder.Append(new string('0', nfmt.Digits));
 
 					if (fParam != null)
@@ -67,7 +68,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 					break;
 				default:
 					if (isComma)
-						strBuilder.Insert(0, "0,00");
+						strBuilder.Insert(0, "#,##");
 
 					int adjustedPrecision = nfmt.Digits;
 					if (isAuto)
@@ -91,7 +92,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 				strBuilder.Append(")");
 			}
 
-			string newStr = d.ToString(strBuilder.ToString());
+			string newStr = d.ToString(strBuilder.ToString(), CultureInfo.InvariantCulture);
 
 			if (fParam != null)
 			{
