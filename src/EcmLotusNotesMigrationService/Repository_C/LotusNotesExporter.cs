@@ -414,7 +414,8 @@ namespace Talnelio.Common.EcmNotesExporter
                             DuplicateNotesAttachmentQueue duplicatedNotesAttachments = doc.DuplicateAttachments[keyValuePair.Key];
                             for (int i = 0; i < duplicatedNotesAttachments.Count; i++)
                             {
-                                NotesAttachment notesAttachment = duplicatedNotesAttachments.Peek();
+                                NotesAttachment notesAttachment = duplicatedNotesAttachments.Dequeue();
+                                duplicatedNotesAttachments.Enqueue(notesAttachment);
                                 if (notesAttachment != null && !string.IsNullOrEmpty(notesAttachment.Path))
                                 {
                                     notesDocumentItem.AddAttachment(Path.GetFileName(notesAttachment.Path), "", keyValuePair.Key);
