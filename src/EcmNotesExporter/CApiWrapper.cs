@@ -379,6 +379,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         public fixed byte Reserved1[16];
     }
 
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct CDLAYOUTTEXT
     {
         public BSIG Header;
