@@ -74,32 +74,24 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 servers = new List<NotesServer>(serverCount);
                 for (var i = 0; i < serverCount; ++i)
                 {
-                    if (buffer.Length < offset + serverBufferPtr[i + 2])
+                    var nameLength = UnsafeBitConverter.ToUInt16(serverBufferPtr, 2 + i * sizeof(ushort));
+                    if (buffer.Length < offset + nameLength)
                     {
-                        buffer = new byte[offset + serverBufferPtr[i + 2] + 1024];
+                        buffer = new byte[offset + nameLength + 1024];
                     }
-                    for (var j = 0; j < offset + serverBufferPtr[i + 2]; j++)
+                    for (var j = 0; j < offset + nameLength; j++)
                     {
                         buffer[j] = serverBufferPtr[j];
                     }
                     var server = NotesUtils.OSTranslate(serverBufferPtr + offset,
-                        (ushort) serverBufferPtr[i + 2]);
+                        (ushort) nameLength);
                     Log.WriteLine("NotesApplication", "Server Name {0} ", server);
-                    switch (i)
-                    {
-                        case 1:
-                        case 3:
-                        case 5:
-                            serverCount++;
-                            Log.WriteLine("NotesApplication", " Incremented Server count {2} Server Name {0} found with count of i {1}", server, i, serverCount);
-                            break;
-                    }
                     if (!String.IsNullOrEmpty(server))
                     {
                         servers.Add(new NotesServer(server));
                         Log.WriteLine("NotesApplication", "Server Name {0} added to ServerList with count of i {1}", server, i);
                     }
-                    offset += serverBufferPtr[i + 2];
+                    offset += nameLength;
                 }
             }
             catch (Exception ex)
