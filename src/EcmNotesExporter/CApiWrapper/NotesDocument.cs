@@ -1108,6 +1108,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 string notFound = GetDesignFormNoteID(hDB, out formNoteId);
                 if (!string.IsNullOrEmpty(notFound))
                 {
+                    if (hDB != IntPtr.Zero)
+                    {
+                        _notesDatabase.CloseNotesDb();
+                    }
                     throw new NotesException(notFound);
                 }
 
