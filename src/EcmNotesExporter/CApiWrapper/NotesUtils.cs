@@ -507,10 +507,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                     string itemName = string.Empty;
                     try
                     {
-                        itemName = OSTranslate(pbItemData, 0, i.NameLength);
-                        pbItemData += i.NameLength;
-                        object itemData1 = BufferToObject(dbHandle, pbItemData, 0, i.ValueLength);
-                        pbItemData += i.ValueLength;
+                        byte* pItem = pbItemData;
+                        pbItemData += i.NameLength + i.ValueLength;
+                        itemName = OSTranslate(pItem, 0, i.NameLength);
+                        object itemData1 = BufferToObject(dbHandle, pItem + i.NameLength, 0, i.ValueLength);
                         if (itemData1 != null)
                         {
                             if (itemName.StartsWith("$"))
@@ -968,6 +968,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                     try
                     {
                         double maxNelstaVersion = 0.0;
+                        string maxNelstaKey = maxNelstaVersion.ToString();
                         if (regKey != null)
                         {
                             foreach (string s in regKey.GetSubKeyNames())
@@ -977,6 +978,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                                     double version = Double.Parse(s);
                                     if (version > maxNelstaVersion)
                                     {
+                                        maxNelstaKey = s;
                                         maxNelstaVersion = version;
                                     }
                                 }
@@ -988,6 +990,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                                         double version = Double.Parse(s, provider);
                                         if (version > maxNelstaVersion)
                                         {
+                                            maxNelstaKey = s;
                                             maxNelstaVersion = version;
                                         }
                                     }
@@ -997,7 +1000,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                                 }
                             }
                             object result = -1;
-                            path = Path.Combine(path, maxNelstaVersion.ToString());
+                            path = Path.Combine(path, maxNelstaKey);
                             fieldsKey = Registry.LocalMachine.OpenSubKey(path);
                             try
                             {
