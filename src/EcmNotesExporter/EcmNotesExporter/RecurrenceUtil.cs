@@ -320,7 +320,7 @@ namespace Talnelio.Common.EcmNotesExporter
                 monthlyElement.Attributes.Append(attribute);
             }
             
-            if (repeatFromEnd != "1" && days.Count == 1)
+            if (repeatFromEnd != "1" && weeksOfMonth.Count == 1)
             {
                 XmlAttribute storageAttribute = _xmlDoc.CreateAttribute("weekdayOfMonth");
                 storageAttribute.Value = GetWeekStringFromInt(firstDayInfo[0]);
