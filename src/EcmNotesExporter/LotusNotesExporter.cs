@@ -70,6 +70,11 @@ namespace Talnelio.Common.EcmNotesExporter
                 return;
             }
 
+            if (property.PropertyType == PropertyType.MultiUser && value is String[])
+            {
+                value = new List<string>((String[])value);
+            }
+
             if (property.PropertyType == PropertyType.MultiUser &&
                 !(value is List<string>) && !(value is String[]))
             {
@@ -284,6 +289,7 @@ namespace Talnelio.Common.EcmNotesExporter
             // Checking for recurring events.
             if (doc.GetFieldValue("$CSFLAGS") != null &&
                 doc.GetFieldValue("$CSFLAGS").ToString().Contains("i") &&
+                doc.GetFieldValue("Repeats") != null &&
                 doc.GetFieldValue("Repeats").ToString() == "1")
             {
                 if (!propertySet.Contains(StartTimeProperty))
