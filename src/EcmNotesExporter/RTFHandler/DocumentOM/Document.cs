@@ -137,6 +137,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM
             if (CurrentElement is Paragraph)
             {
                 _currentElements.Pop();
+                _paragraphs.Pop();
             }
             if (CurrentElement is Cell)
             {
