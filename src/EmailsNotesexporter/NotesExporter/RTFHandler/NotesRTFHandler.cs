@@ -120,10 +120,8 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     case CDRESOURCE_CLASS.CDRESOURCE_CLASS_VIEW:
                     case CDRESOURCE_CLASS.CDRESOURCE_CLASS_FOLDER:
                         {
-                            if (string.IsNullOrEmpty(_replicaID))
-                            {
-                                ReadReplicaID(externalDbHandle);
-                            }
+                            _replicaID = string.Empty;
+                            ReadReplicaID(externalDbHandle);
                             if (!string.IsNullOrEmpty(_replicaID))
                             {
                                 string viewUrl = GetViewLink(externalDbHandle, elementName);
@@ -173,7 +171,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     }
                     if (error != 0)
                     {
-                        throw new NotesException(NotesUtils.GetAPIError(error));
+                        continue;
                     }
 
                     // Open the return design element
