@@ -532,7 +532,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 		/// </returns>
 		public NotesForm GetFormByName(string name)
 		{
-			foreach (var form in _forms)
+			foreach (var form in Forms)
 			{
 				if (form.Titles.Contains(name))
 				{
@@ -653,7 +653,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 			{
 				view = new NotesView(this,
 					pSearchMatch.ID.NoteID,
-					(string)notesData["$TITLE"],
+					notesData["$TITLE"] as string ?? string.Join("|", (List<string>)notesData["$TITLE"]),
 					notesData.ContainsKey("$FLAGS") ? notesData["$FLAGS"].ToString() : null,
 					notesData.ContainsKey("Modified By") ? notesData["Modified By"].ToString() : null,
 					notesData.ContainsKey("$LANGUAGE") ? notesData["$LANGUAGE"].ToString() : null);
