@@ -190,6 +190,7 @@ namespace Talnelio.Common.EcmNotesExporter
         /// <param name="text">Text for the attribute.</param>
         public void WriteString(string text)
         {
+            text = NoteXmlUtils.RemoveXmlInvalidCharacters(text);
             XmlWriter.WriteString(text);
         }
 
