@@ -24,8 +24,8 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 };
                 using (Process tesseract = Process.Start(startInfo))
                 {
+                    tesseract.BeginErrorReadLine();
                     string text = tesseract.StandardOutput.ReadToEnd();
-                    tesseract.StandardError.ReadToEnd();
                     tesseract.WaitForExit();
                     text = text.Trim();
                     return tesseract.ExitCode == 0 && text.Length > 0 ? text : null;
