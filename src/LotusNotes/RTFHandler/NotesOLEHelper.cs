@@ -235,6 +235,15 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
                 try
                 {
+                    if (File.Exists(TempPath))
+                        File.Delete(TempPath);
+                }
+                catch
+                {
+                }
+
+                try
+                {
                     if (!string.IsNullOrEmpty(tmpFolder) && Directory.Exists(tmpFolder))
                     {
                         Directory.Delete(tmpFolder, true);
