@@ -20,8 +20,8 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     {
                         foreach (Element element in cell.Elements)
                         {
-                            if (element is Table)
-                                return IsTableHidden((Table)element);
+                            if (element is Table && !IsTableHidden((Table)element))
+                                return false;
                         }
                     }
                 }
@@ -44,8 +44,8 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     {
                         foreach (Element element in cell.Elements)
                         {
-                            if (element is Table)
-                                return IsTableHidden((Table)element);
+                            if (element is Table && !IsTableHidden((Table)element))
+                                return false;
                         }
                     }
                 }
