@@ -57,7 +57,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                                                                             (fs & FONT_STYLE.ISEXTRUDE) != 0,
                                                                             WordML.Helper.GetColor(record.FontID.Color));
 
-                byte* ptr = (byte*)((CDINFOPATHFIELD*)rp + 1) + record.NameLength;
+                byte* ptr = (byte*)((CDINFOPATHFIELD*)rp + 1) + record.NameLength + record.FormatLength;
                 IntPtr recPtr = new IntPtr(ptr);
 
                 ushort len = (ushort)sizeof(CDINFOPATHFIELD);
@@ -431,7 +431,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                                     {
                                         Log.WriteLine(LogLevel.Error, "LotusNotes", "SaveGIF(): Actual file not found in the path '{0}'", attachmentPath);
                                     }
-                                    if (fileInfo.Length > 0) //Issue # 02.2.032.2547
+                                    if (fileInfo.Exists && fileInfo.Length > 0) //Issue # 02.2.032.2547
                                     {
                                         if (!_extractAsDataItem && !_extractAsInfoPath)
                                         {
@@ -644,9 +644,8 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
             }
 
             if (_doc.CurrentParagraph.Elements.Count == 0
-                || (_doc.CurrentParagraph.Elements.Count > 0
-                && (_doc.CurrentParagraph.Elements[_doc.CurrentParagraph.Elements.Count - 1] is Run
-                && (_doc.CurrentParagraph.Elements[_doc.CurrentParagraph.Elements.Count - 1] as Run).Image != null)))
+                || !(_doc.CurrentParagraph.Elements[_doc.CurrentParagraph.Elements.Count - 1] is Run)
+                || (_doc.CurrentParagraph.Elements[_doc.CurrentParagraph.Elements.Count - 1] as Run).Image != null)
             {
                 Run r = new Run(new Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM.Font(_doc.GetFontFace(0), 0, false, false, false, false, false, false, false, false, false, Color.Black), string.Empty);
                 _doc.CurrentParagraph.AddElement(r);
