@@ -355,7 +355,7 @@ namespace Talnelio.Common.EcmNotesExporter
 				case NotesFieldType.Number:
 					return PropertyType.Number;
 				case NotesFieldType.NumberRange:
-					return PropertyType.DateRange;
+					return PropertyType.NumberRange;
 				case NotesFieldType.RichText:
 					return PropertyType.Html;
 				case NotesFieldType.Choice:
@@ -365,7 +365,7 @@ namespace Talnelio.Common.EcmNotesExporter
 					return PropertyType.String;
 				case NotesFieldType.MultiString:
 				case NotesFieldType.MultiChoice:
-					return PropertyType.DateRange;
+					return PropertyType.MultiList;
 				case NotesFieldType.UserId:
 					return PropertyType.User;
 				case NotesFieldType.MultiUsers:
