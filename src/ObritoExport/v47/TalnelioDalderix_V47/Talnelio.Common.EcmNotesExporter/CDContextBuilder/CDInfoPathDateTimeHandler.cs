@@ -77,7 +77,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
             }
             else
             {
-                dtFormat += " tt;";
+                dtFormat = dtFormat.Replace("HH", "hh") + " tt;";
             }
             return dtFormat + "\"";
         }
