@@ -229,7 +229,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                     ushort result = NotesApi.NLS_load_charset(65535, out _ppinfo);
                     if (result != 0)
                     {
-                        NotesApi.NLS_unload_charset(Ppinfo);
+                        NotesApi.NLS_unload_charset(_ppinfo);
                         _ppinfo = IntPtr.Zero;
                     }
                 }
@@ -936,9 +936,10 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                 }
             }
 
-            foreach (KeyValuePair<string, string> placeHolder in storage)
+            for (int i = count - 1; i >= 0; i--)
             {
-                formula = formula.Replace(placeHolder.Key, placeHolder.Value);
+                string placeHolderKey = UNIQUESTRING + i.ToString();
+                formula = formula.Replace(placeHolderKey, storage[placeHolderKey]);
             }
 
             return formula;
