@@ -679,9 +679,9 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
                     {
                         foreach (var element in cell.Elements)
                         {
-                            if (element is Table)
+                            if (element is Table && !IsTableHidden((Table)element))
                             {
-                                return IsTableHidden((Table)element);
+                                return false;
                             }
                         }
                     }
@@ -706,9 +706,9 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
                     {
                         foreach (var element in cell.Elements)
                         {
-                            if (element is Table)
+                            if (element is Table && !IsTableHidden((Table)element))
                             {
-                                return IsTableHidden((Table)element);
+                                return false;
                             }
                         }
                     }
@@ -1788,6 +1788,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
             _numberingInstances = new Dictionary<int, ParagraphDefinition.ListMode>();
             _actualLeftAlign = new Dictionary<int, int>();
             _numberings = new Stack<int>();
+            _fileToImagePart.Clear();
             _isFieldRendering = isFieldRendering;
             using (var wordprocessingDocument =
                 DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(filename, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
