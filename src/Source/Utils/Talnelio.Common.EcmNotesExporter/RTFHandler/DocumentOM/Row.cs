@@ -54,6 +54,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM
                     {
                         _cells.Add(null);
                     }
+                    _cells[i] = new Cell();
                     return _cells[i];
                 }
             }
