@@ -111,7 +111,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.DocumentOM
                     var pad = i - _rows.Count + 1;
                     for (var j = 0; j < pad; j++)
                     {
-                        _rows.Add(null);
+                        _rows.Add(new Row(0));
                     }
                     _rows[i] = value;
                 }
