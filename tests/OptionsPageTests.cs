@@ -40,6 +40,12 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
                 Assert.Equal("3", options.MaxVersions);
                 Assert.Equal("22:15 06:30", Options.OptionExporterOptionPause + " " + Options.OptionExporterOptionResume);
                 Assert.Equal(TimeZoneInfo.Local.StandardName, TimeZoneInfo.FindSystemTimeZoneById(options.ServerTimeZone).StandardName);
+
+                using (var archive = new OpenExporter("<CustomOptions NotesDBFullName='archive/old.nsf'/>"))
+                {
+                    archive.Exporter.CustomOptions = options;
+                    Assert.Equal("Sales Sample", archive.Exporter.GetRootFolders().Single().Name);
+                }
             }
         }
 

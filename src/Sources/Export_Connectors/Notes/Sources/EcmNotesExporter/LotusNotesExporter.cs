@@ -233,7 +233,7 @@ namespace Talnelio.Common.EcmNotesExporter
                     _allNotesViews = null;
                 }
 
-                if (_notesDatabase == null && _customOptions.NotesDb != null)
+                if (_customOptions.NotesDb != null)
                 {
                     _notesDatabase = _customOptions.NotesDb;
                 }
