@@ -257,7 +257,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                 cdIPField.Width = 0;
                 cdIPField.Height = 0;
             }
-            cdIPField.NameLength = (byte)text.Length;
+            cdIPField.NameLength = (byte)System.Text.Encoding.Default.GetBytes(text).Length;
             cdIPField.FontID = cdButton.FontID;
             
             List<byte> byteList = new List<byte>(0);
@@ -343,7 +343,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 
                 foreach (var value in keywords)
                 {
-                    lenByteList.Add((ushort)value.Length);
+                    lenByteList.Add((ushort)System.Text.Encoding.Default.GetBytes(value).Length);
                     keywordByteList.AddRange(System.Text.Encoding.Default.GetBytes(value));
                 }
             }
@@ -448,7 +448,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
                 {
                     break;
                 }
-                lenByteList.Add((ushort)keywords[i].Length);
+                lenByteList.Add((ushort)System.Text.Encoding.Default.GetBytes(keywords[i]).Length);
                 keywordByteList.AddRange(System.Text.Encoding.Default.GetBytes(keywords[i]));
             }
             string computedFormula = string.Empty;
