@@ -686,8 +686,9 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 					selectionList.Add((byte)'0');
 				}
 
-				stringLengthList.Add((ushort)textValueList[i].Length);
-				stringList.AddRange(System.Text.Encoding.Default.GetBytes(textValueList[i]));
+				byte[] textBytes = System.Text.Encoding.Default.GetBytes(textValueList[i]);
+				stringLengthList.Add((ushort)textBytes.Length);
+				stringList.AddRange(textBytes);
 			}
 
 			// Build the Keyword Record we will pass into the compound text
@@ -756,6 +757,10 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
 						return;
 					}
 					value = "SELECT " + GetLiterizedFormula(lit);
+				}
+				else
+				{
+					value = "SELECT " + _currentCDField.DefaultValue;
 				}
 			}
 			else
