@@ -159,10 +159,11 @@ namespace Talnelio.Common.EcmNotesExporter
 			{
 				return fileName;
 			}
+			string baseName = fileName.EndsWith(extension) ? fileName.Substring(0, fileName.Length - extension.Length) : Path.GetFileNameWithoutExtension(fileName);
 			int suffix = 1;
 			while (true)
 			{
-				fileName = string.Format("{0}({1})", filePath, suffix) + extension;
+				fileName = string.Format("{0}({1})", baseName, suffix) + extension;
 				if (File.Exists(Path.Combine(directory, fileName)) == false)
 				{
 					return fileName;
