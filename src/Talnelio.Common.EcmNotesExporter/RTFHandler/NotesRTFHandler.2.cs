@@ -719,8 +719,9 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                         catch (Exception )
                         {
                         }
-                        record = (ushort)(int)dwRecordLength;
+                        record = (ushort)record;
                         dwSigSize = (ushort)sizeof(WSIG);
+                        _offset -= 2;
                         break;
                     default:
                         record = (uint)((wSignature >> 8) & 0xff);
