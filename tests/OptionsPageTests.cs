@@ -50,6 +50,16 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
         }
 
         [Fact]
+        public void ASavedTimeZoneThatIsNotListedIsLeftUnset()
+        {
+            using (var page = new Page(string.Format(Job.Replace(" MaxVersions", " ServerTimeZone='Nowhere/Unlisted' MaxVersions"), "3")))
+            {
+                page.Click("buttonBrowseNsfDatabases", DialogResult.No);
+                Assert.Null(((CustomOptions)page.Panel.GetExportParams()).ServerTimeZone);
+            }
+        }
+
+        [Fact]
         public void AWrongEntryShowsItsMessage()
         {
             using (var page = new Page(string.Format(Job, "three")))

@@ -1925,7 +1925,7 @@ namespace Talnelio.Common.EcmNotesExporter.Gui
 		}
 
 		public SerializableDictionary<string, string> CertifiedServerNames { get => certifiedServerNames ?? (certifiedServerNames = new SerializableDictionary<string, string>()); set => certifiedServerNames = value; }
-		public string ServerTimeZone => ((MapZone)comboBoxTimeZones.SelectedItem).IANATimeZone;
+		public string ServerTimeZone => comboBoxTimeZones.SelectedItem is MapZone mapZone ? mapZone.IANATimeZone : null;
 
 		private void SetTimeZoneInfo(string timeZoneInfoId)
 		{
