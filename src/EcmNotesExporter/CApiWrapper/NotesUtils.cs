@@ -967,8 +967,8 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 {
                     try
                     {
-                        double maxNelstaVersion = 0.0;
-                        string maxNelstaKey = maxNelstaVersion.ToString();
+                        double maxDominoVersion = 0.0;
+                        string maxDominoKey = maxDominoVersion.ToString();
                         if (regKey != null)
                         {
                             foreach (string s in regKey.GetSubKeyNames())
@@ -976,10 +976,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                                 try
                                 {
                                     double version = Double.Parse(s);
-                                    if (version > maxNelstaVersion)
+                                    if (version > maxDominoVersion)
                                     {
-                                        maxNelstaKey = s;
-                                        maxNelstaVersion = version;
+                                        maxDominoKey = s;
+                                        maxDominoVersion = version;
                                     }
                                 }
                                 catch
@@ -988,10 +988,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                                     {
                                         IFormatProvider provider = new System.Globalization.CultureInfo("en-US");
                                         double version = Double.Parse(s, provider);
-                                        if (version > maxNelstaVersion)
+                                        if (version > maxDominoVersion)
                                         {
-                                            maxNelstaKey = s;
-                                            maxNelstaVersion = version;
+                                            maxDominoKey = s;
+                                            maxDominoVersion = version;
                                         }
                                     }
                                     catch
@@ -1000,7 +1000,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                                 }
                             }
                             object result = -1;
-                            path = Path.Combine(path, maxNelstaKey);
+                            path = Path.Combine(path, maxDominoKey);
                             fieldsKey = Registry.LocalMachine.OpenSubKey(path);
                             try
                             {
