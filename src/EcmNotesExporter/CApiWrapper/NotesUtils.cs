@@ -23,7 +23,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         private const ushort ERR_MASK = 0x3FFF;
 
         private const ushort ITEM_TYPE_RICH_TEXT = 1;
-        private const ushort ITEM_TYPE_USERID = 4;
+        private const ushort ITEM_TYPE_NOTEREF_LIST = 4;
         private const ushort ITEM_TYPE_SECURITY_PARENT_REF = 4;
         private const ushort ITEM_TYPE_MIME_PART = 25;
         private const ushort ITEM_TYPE_NUMBER = 768;
@@ -32,9 +32,9 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
         private const ushort ITEM_TYPE_TIME_DATE_RANGE = 1025;
         private const ushort ITEM_TYPE_TEXT = 1280;
         private const ushort ITEM_TYPE_TEXT_LIST = 1281;
-        private const ushort ITEM_TYPE_SECURITY_READER = 1282;
-        private const ushort ITEM_TYPE_COMPOSITE = 1536;
-        private const ushort ITEM_TYPE_SECURITY_COMPOSITES = 1792;
+        private const ushort ITEM_TYPE_RFC822_TEXT = 1282;
+        private const ushort ITEM_TYPE_FORMULA = 1536;
+        private const ushort ITEM_TYPE_USERID = 1792;
 
         private const ushort ERROR_UNSUPPORTED_LOTUS_FUNCTION = 1292;
 
@@ -395,7 +395,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
             switch (sDataType)
             {
                 case ITEM_TYPE_TEXT:
-                case ITEM_TYPE_SECURITY_READER:
+                case ITEM_TYPE_RFC822_TEXT:
                     retVal = OSTranslate(buffer, startPos, length - DATATYPE_SIZE);
                     break;
                 case ITEM_TYPE_TIME_DATE:
@@ -407,10 +407,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 case ITEM_TYPE_TEXT_LIST:
                     retVal = ProcessStringListItem(buffer, startPos);
                     break;
-                case ITEM_TYPE_SECURITY_COMPOSITES:
+                case ITEM_TYPE_USERID:
                     retVal = OSTranslate(buffer, startPos, length - DATATYPE_SIZE - 8);
                     break;
-                case ITEM_TYPE_COMPOSITE:
+                case ITEM_TYPE_FORMULA:
                     break;
                 case ITEM_TYPE_NUMBER:
                     retVal = UnsafeBitConverter.ToDouble(buffer, startPos);
@@ -436,7 +436,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
             switch (sDataType)
             {
                 case ITEM_TYPE_TEXT:
-                case ITEM_TYPE_SECURITY_READER:
+                case ITEM_TYPE_RFC822_TEXT:
                     retVal = OSTranslate(buffer, startPos, length - DATATYPE_SIZE);
                     break;
                 case ITEM_TYPE_TIME_DATE:
@@ -452,10 +452,10 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 case ITEM_TYPE_TEXT_LIST:
                     retVal = ProcessStringListItem(buffer, startPos);
                     break;
-                case ITEM_TYPE_SECURITY_COMPOSITES:
+                case ITEM_TYPE_USERID:
                     retVal = OSTranslate(buffer, startPos, length - DATATYPE_SIZE - 8);
                     break;
-                case ITEM_TYPE_COMPOSITE:
+                case ITEM_TYPE_FORMULA:
                     break;
                 case ITEM_TYPE_NUMBER:
                     retVal = UnsafeBitConverter.ToDouble(buffer, startPos);
@@ -467,7 +467,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 case ITEM_TYPE_MIME_PART:
                     retVal = new NotesRichText();
                     break;
-                case ITEM_TYPE_USERID:
+                case ITEM_TYPE_NOTEREF_LIST:
                     UNID* pNoteUnid = (UNID*)(buffer + sDataType);
                     retVal = *pNoteUnid;
                     break;
@@ -1843,7 +1843,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 {
 
                     case ITEM_TYPE_TEXT:
-                    case ITEM_TYPE_SECURITY_READER:
+                    case ITEM_TYPE_RFC822_TEXT:
                         val = OSTranslate(buffer, startPos, retBufLen - DATATYPE_SIZE);
                         break;
                     case ITEM_TYPE_NUMBER:
@@ -1892,12 +1892,12 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 
                         break;
 
-                    case ITEM_TYPE_SECURITY_COMPOSITES:
+                    case ITEM_TYPE_USERID:
 
                         val = OSTranslate(buffer, startPos, retBufLen - DATATYPE_SIZE - 8);
                         break;
 
-                    case ITEM_TYPE_COMPOSITE:
+                    case ITEM_TYPE_FORMULA:
                         break;
 
 
