@@ -73,7 +73,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 						uint valueLen;
 						result = NotesApi.NSFItemInfo(noteHandle, "$BODY", (ushort)"$BODY".Length, out itemBlockId, out itemValueLen, out valueBlockID, out valueLen);
 
-						while (result != 546 && result == 0) {
+						while (result != NotesApi.ERR_ITEM_NOT_FOUND && result == 0) {
 							 NotesApi.EnumCompositeBuffer(valueBlockID, valueLen, new NotesApi.ActionRoutineProc(GetFieldsAction), IntPtr.Zero);
 							 result = NotesApi.NSFItemInfoNext(noteHandle, itemBlockId, "$BODY", (ushort)"$BODY".Length, out itemBlockId, out itemValueLen, out valueBlockID, out valueLen);
 						}

@@ -990,7 +990,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 cdBuilder.Dispose();
                 pabNoteForm.Clear();
 
-                if (err == 546)
+                if (err == NotesApi.ERR_ITEM_NOT_FOUND)
                 {
                     // Could not find match Form for this Document, so render without any Form
                     NotesApi.CompoundTextDiscard(hCompound);

@@ -187,7 +187,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                     BLOCKID itemValueBlockId;
                     uint itemValueDataTypeLength;
                     error = NotesApi.NSFItemInfo(noteHandle, "$IMAGEDATA", (ushort)"$IMAGEDATA".Length, out itemBlockId, out itemValueLength, out itemValueBlockId, out itemValueDataTypeLength);
-                    if (error == 546)
+                    if (error == NotesApi.ERR_ITEM_NOT_FOUND)
                     {
                         //item is not present
                         continue;

@@ -282,7 +282,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
             IntPtr hNote = IntPtr.Zero;
             try
             {
-                if (result == 546)
+                if (result == NotesApi.ERR_ITEM_NOT_FOUND)
                 {
                     NOTEID noteId = new NOTEID(_formNoteID);
                     result = NotesApi.NSFNoteOpen(_dbHandle, noteId, 0, out hNote);
