@@ -287,7 +287,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
         /// <returns>Date format string</returns>
         public static string GetDateFormat(FormatParameter fParam, string day, string month, string year)
         {
-            DTFLAGS style = GetStyle((DTFLAGS)(int)fParam.DTFlags);
+            DTFLAGS style = GetStyle((DTFLAGS)fParam.DTFlags);
             string retValue;
             string midSep = string.IsNullOrEmpty(fParam.DTDSep2) ? "/" : fParam.DTDSep2;
             string lastSep = string.IsNullOrEmpty(fParam.DTDSep3) ? "/" : fParam.DTDSep3;
@@ -305,7 +305,7 @@ namespace Talnelio.Common.EcmNotesExporter.CDContextBuilder
             }
             else
             {
-                retValue = retValue = month + midSep + day + lastSep + year;
+                retValue = month + midSep + day + lastSep + year;
             }
 
             return retValue;

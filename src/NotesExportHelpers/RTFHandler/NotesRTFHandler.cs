@@ -118,7 +118,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                         ushort keywordLength = 0;
                         NotesApi.ODSReadMemory(ref recPtr, SIG_TYPE._WORD, (byte*)&keywordLength, 1);
                         string keyWordValue = NotesUtils.OSTranslate((byte*)rp + len, keywordLength);
-                        keyWordValue = NoteXmlUtils.RemoveXmlInvalidCharacters(keyWordValue) as string;
+                        keyWordValue = NoteXmlUtils.RemoveXmlInvalidCharacters(keyWordValue);
                         ipField.ItemsToStates[keyWordValue] = false;
                         len += keywordLength;
                     }
