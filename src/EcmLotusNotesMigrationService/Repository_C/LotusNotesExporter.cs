@@ -544,14 +544,14 @@ namespace Talnelio.Common.EcmNotesExporter
                                         firstAttachment = false;
                                     }                                    
 
-                                    #region {   Bug 2949- Item within attachment should be exported.  }
+                                    #region {   Item within attachment should be exported.  }
                                     NotesAttachmentItem notesAttachment = new NotesAttachmentItem(parent, uniqueName, duplicatedAttachment.Path, propertySet);
                                     AddPropertyValue(notesAttachment, LotusNotesNoteIDProperty, doc.ID);
                                     AddPropertyValue(notesAttachment, LotusNotesFormProperty, doc.Form);
                                     if (!notesAttachment.PropertySet.Contains(ParentFolderNameProperty))
                                         notesAttachment.PropertySet.AddProperty(ParentFolderNameProperty);
                                     AddPropertyValue(notesAttachment, ParentFolderNameProperty, parent.Name);
-                                    //Bug 2791 - Attachment properties
+                                    //Attachment properties
                                     if (extractAttachmentProperties)
                                     {
                                         if (!notesAttachment.PropertySet.Contains(TitleProperty))
@@ -574,16 +574,15 @@ namespace Talnelio.Common.EcmNotesExporter
 
                         if (!hasDuplicateAttachments)
                         {
-                            #region {   Bug 2949- Item within attachment should be exported.  }
+                            #region {   Item within attachment should be exported.  }
 
                             string name = GetDocumentNameWithoutExtension(notesDocumentItem.Name);
                             string key = string.IsNullOrEmpty(name) ? doc.ID : name;
                             string folderName = (key == doc.ID) ? doc.ID + " Attachments" : key + "(" + doc.ID + ") Attachments";
-                            // Bug 2650 - Requirements change
                             Folder folderItems = parent.GetSubfolderByName(folderName);
                             if (folderItems == null)
                             {
-                                // Bug 2650 - Hide attachment folder
+                                // Hide attachment folder
                                 folderItems = new NotesEcmFolder(parent, folderName, parent.Href + "/" + folderName, parent.PropertySet, null);
                                 folderItems.Exported = true;
                             }
@@ -597,7 +596,7 @@ namespace Talnelio.Common.EcmNotesExporter
                             if (!notesAttachment.PropertySet.Contains(ParentFolderNameProperty))
                                 notesAttachment.PropertySet.AddProperty(ParentFolderNameProperty);
                             AddPropertyValue(notesAttachment, ParentFolderNameProperty, parent.Name);
-                            //Bug 2791 - Attachment properties
+                            //Attachment properties
                             if (extractAttachmentProperties)
                             {
                                 if (!notesAttachment.PropertySet.Contains(TitleProperty))

@@ -977,7 +977,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
                 Dictionary<uint, string> pabNoteForm = new Dictionary<uint, string>();
                 pabNoteForm.Add(formNoteId.NoteID, Form);
 
-                //Fixed for ticket 7551 to get a valid form name from the dictionary
+                //Get a valid form name from the dictionary
                 string formFieldName;
                 if (cOptions.FormFieldNameEntries == null || !((Dictionary<string, string>)cOptions.FormFieldNameEntries).TryGetValue(Form, out formFieldName))
                 {

@@ -431,7 +431,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                                     {
                                         Log.WriteLine(LogLevel.Error, "LotusNotes", "SaveGIF(): Actual file not found in the path '{0}'", attachmentPath);
                                     }
-                                    if (fileInfo.Exists && fileInfo.Length > 0) //Issue # 02.2.032.2547
+                                    if (fileInfo.Exists && fileInfo.Length > 0)
                                     {
                                         if (!_extractAsDataItem && !_extractAsInfoPath)
                                         {

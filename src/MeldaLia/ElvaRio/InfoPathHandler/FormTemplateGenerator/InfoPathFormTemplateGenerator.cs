@@ -75,7 +75,6 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
             try
             {
                 Document oDocument = RenderFormRtf();
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
 
@@ -89,11 +88,9 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                 _formTemplate.CheckForPeoplePickerControl();
 
                 IInfoPathDocGenerator viewGenerator = new ViewGenerator(oDocument, _formTemplate, _psi);
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
                 success = viewGenerator.Generate(tmpFolder, "view1.xsl");
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
 
@@ -106,7 +103,6 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                 else
                     Log.WriteLine(LogLevel.WARN, typeof(InfoPathFormTemplateGenerator), "View not generated for Form Name {0} Form id {1}", FormTemplate.FormName, _formNoteId);
 
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
 
@@ -118,7 +114,6 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                 else
                     Log.WriteLine(LogLevel.WARN, typeof(InfoPathFormTemplateGenerator), "Manifest not generated for Form Name {0} Form Note id '{1}'", FormTemplate.FormName, _formNoteId);
 
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
 
@@ -130,7 +125,6 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                 else
                     Log.WriteLine(LogLevel.WARN, typeof(InfoPathFormTemplateGenerator), "Schema not generated for Form Name {0} Form Note id '{1}'", FormTemplate.FormName, _formNoteId);
 
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
 
@@ -153,7 +147,6 @@ namespace Talnelio.Common.EcmNotesExporter.InfoPathHandler.FormTemplateGenerator
                 else
                     Log.WriteLine(LogLevel.WARN, typeof(InfoPathFormTemplateGenerator), "Template generated for Form Name {0}  Form Note id '{1}'", FormTemplate.FormName, _formNoteId);
 
-                //BUG : 166093
                 if (_psi.StopSignaled)
                     return false;
                 if (success)
