@@ -83,6 +83,8 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
                 Assert.Contains("my:Body", XDocument.Load(Path.Combine(order, "manifest.xsf")).ToString());
                 Validate(order, Path.Combine(order, "template.xml"));
                 Assert.True(File.Exists(Path.Combine(templates["Appointment"], "BuiltInActiveXControls.xsd")));
+                // a time without the 24-hour flag shows on the 12-hour clock
+                Assert.Contains("timeFormat:hh:mm:ss tt;", File.ReadAllText(Path.Combine(templates["Appointment"], "view1.xsl")));
             }
         }
 
