@@ -664,63 +664,9 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
             writer.WriteEndElement(); //p
         }
 
-        private static bool IsTableHidden(Table table)
-        {
-            foreach (var row in table.Rows)
-            {
-                foreach (var cell in row.Cells)
-                {
-                    if (cell != null && cell.DetectedUnhiddenPar)
-                    {
-                        return false;
-                    }
-
-                    if (cell != null && cell.Elements != null && cell.Elements.Count > 0)
-                    {
-                        foreach (var element in cell.Elements)
-                        {
-                            if (element is Table && !IsTableHidden((Table)element))
-                            {
-                                return false;
-                            }
-                        }
-                    }
-                }
-            }
-
-            return true;
-        }
-
-        private static bool IsTableRowHidden(Row rows)
-        {
-            foreach (var cell in rows.Cells)
-            {
-                if (cell != null)
-                {
-                    if (cell.DetectedUnhiddenPar)
-                    {
-                        return false;
-                    }
-
-                    if (cell.Elements != null && cell.Elements.Count > 0)
-                    {
-                        foreach (var element in cell.Elements)
-                        {
-                            if (element is Table && !IsTableHidden((Table)element))
-                            {
-                                return false;
-                            }
-                        }
-                    }
-                }
-            }
-
-            return true;
-        }
-
         private void AddTable(Table table, XmlWriter writer)
         {
-            if (IsTableHidden(table))
+            if (DocumentUtils.IsTableHidden(table))
                 return;
 
             ProcessCellsMerging(table);
@@ -869,7 +815,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler.WordML
         private void AddRow(Table parentTable, Row r, int rowIndex, XmlWriter writer)
         {
 
-            if (IsTableRowHidden(r))
+            if (DocumentUtils.IsTableRowHidden(r))
                 return;
 
             writer.WriteStartElement("tr", wordmlNamespace);
