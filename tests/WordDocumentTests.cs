@@ -191,5 +191,22 @@ namespace Talnelio.Common.EcmNotesExporter.Tests
                 Assert.StartsWith("Notes:///C1258A120049F3B2/0/", order.SourceItemURL);
             }
         }
+
+        [Fact]
+        public void AReplicaIdThatBeginsWithZeroKeepsItsSixteenDigitsInTheItemsUrlAndItsDocLinks()
+        {
+            string database = Path.Combine(_output, "zero.nsf");
+            File.WriteAllText(database, @"{""title"": ""Zero"", ""replicaId"": ""00258A12:0049F3B2"", ""notes"": [
+                {""id"": ""0x0106"", ""class"": ""form"", ""items"": [{""$TITLE"": ""Memo""}, {""$BODY"": {""richtext"": [{""p"": [{""field"": {""name"": ""Body"", ""type"": ""richtext""}}]}]}}]},
+                {""id"": ""0x0902"", ""unid"": ""00808A1205DB1F2085258AB600384E10"", ""items"": [{""Form"": ""Memo""},
+                    {""Body"": {""richtext"": [{""p"": [{""link"": {""note"": ""0x0902""}}]}]}}]}]}");
+            using (var notes = new OpenExporter("<CustomOptions NotesDBFullName='" + database + "' ExtractAsDocument='false' ExtractAsDataItem='true'/>"))
+            {
+                Item memo = Items(notes).Single();
+                Assert.StartsWith("Notes:///00258A120049F3B2/0/", memo.SourceItemURL);
+                Assert.Equal("notes:///00258A120049F3B2/00000000000000000000000000000000/00808A1205DB1F2085258AB600384E10",
+                    XDocument.Parse((string)memo.GetPropertyValue("Body.Html")).Descendants().Where(e => e.Name.LocalName == "a").Select(a => (string)a.Attribute("href")).Single());
+            }
+        }
     }
 }

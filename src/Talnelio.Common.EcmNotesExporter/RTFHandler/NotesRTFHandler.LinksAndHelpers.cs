@@ -271,7 +271,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
         private static string BuildItemNotesUrl(NOTELINK noteLink)
         {
-            return string.Format("notes:///{0}/{1}{2}{3}{4}/{5}{6}{7}{8}", noteLink.Header.Innards0.ToString("X8"),
+            return string.Format("notes:///{0}/{1}{2}{3}{4}/{5}{6}{7}{8}", noteLink.Header.Innards0.ToString("X16"),
                                  noteLink.View.File.Innards1.ToString("X8"), noteLink.View.File.Innards0.ToString("X8"),
                                  noteLink.View.Note.Innards1.ToString("X8"), noteLink.View.Note.Innards0.ToString("X8"),
                                  noteLink.Note.File.Innards1.ToString("X8"), noteLink.Note.File.Innards0.ToString("X8"),
@@ -664,7 +664,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
 
         private void ProcessDatabaseLink(NOTELINK noteLink)
         {
-            string url = string.Format("notes:///{0}/", noteLink.Header.Innards0.ToString("X8"));
+            string url = string.Format("notes:///{0}/", noteLink.Header.Innards0.ToString("X16"));
 
             if (IsNotesIntraDocLink(url))
             {

@@ -291,7 +291,7 @@ namespace Talnelio.Common.EcmNotesExporter.RTFHandler
                 //read database information
                 DBREPLICAINFO DBInfo = new DBREPLICAINFO();
                 NotesApi.NSFDbReplicaInfoGet(dbHandle, out DBInfo);
-                _replicaID = DBInfo.ID.Innards0.ToString("X8");
+                _replicaID = DBInfo.ID.Innards0.ToString("X16");
             }
             catch
             {

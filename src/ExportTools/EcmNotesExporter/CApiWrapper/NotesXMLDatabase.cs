@@ -1756,7 +1756,7 @@ namespace Talnelio.Common.EcmNotesExporter.CApiWrapper
 				DBREPLICAINFO pReplInfo;
 
 				NotesApi.NSFDbReplicaInfoGet(hDb, out pReplInfo);
-				_replicaID = pReplInfo.ID.Innards0.ToString("X8");
+				_replicaID = pReplInfo.ID.Innards0.ToString("X16");
 			}
 			catch (Exception)
 			{
